@@ -763,6 +763,7 @@ namespace mTimeSync
 			}
 		}
 
+		[StructLayout(LayoutKind.Sequential)]
 		public class ProcessInfo
 		{
 			public IntPtr hProcess;
@@ -1030,7 +1031,7 @@ namespace mTimeSync
 			// Checks if the file already exist and delete if so.
 			if (boLogging)
 			{
-				String fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).ToString() + @"\logfile.txt";
+				String fileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "logfile.txt");
 				if (File.Exists(fileName))
 				{
 					File.Delete(fileName);
@@ -1267,6 +1268,8 @@ namespace mTimeSync
 				} catch {}
 			}
 					
+			// The licence check, so that the switches below see its answer
+			frmMain_Activated(null, null);
 			if (boLicensed && boSetTimeZone) {
 				mySetTimeZone(inTZOffset, -60, "", "");
 			}
@@ -1418,6 +1421,7 @@ namespace mTimeSync
 									ourResponse.Close();
 								} catch {}
 							}
+							tcpCli = new TcpClient();
 							tcpCli.Connect(stServer, inPort);
 							connected = true;
 						} catch {
@@ -1541,8 +1545,8 @@ namespace mTimeSync
 					for(int iInner = 1; iInner <= myListBox.Items.Count - 1; iInner++) {
 						myListBox.SelectedIndex = iInner - 1;
 						btnDown_Click(null, null);
-						inRemoved++;
 					}
+					inRemoved++;
 					myListBox.Invoke(new EventHandler(myListBoxRefresher));
 				}
 				i = i + 1;
@@ -1601,7 +1605,7 @@ namespace mTimeSync
 				mnuToolsSync.Enabled = true;
 				btnStopSync.Enabled = false;
 				mnuToolsStop.Enabled = false;
-				mnuToolsExit.Enabled = true;
+				mnuToolsExit.Enabled = inDisableExit != 1;
 				myProgressBar.Visible = false;
 				chkMoveDown.Enabled = true;
 				myListBox.Enabled = true;
