@@ -555,6 +555,9 @@ namespace mTimeSync_SP
             }
          }
 
+         // The licence check, so that the n switch sees its answer
+         frmMain_Activated(null, null);
+
          // Start the thread if parent has been called with the n parameter
          if ( boThreadRunning == false && boLicensed && boSyncNow )
          {
@@ -1146,6 +1149,13 @@ namespace mTimeSync_SP
                }
                inRetry = inRetry + 1;
             }
+
+            // A server that failed every retry goes to the end of the list; the next one takes its place
+            if ( boLIVE3 == false && inDoNotMoveDown == 0 && boStopSync == false )
+            {
+               myMoveServerToEnd(inString - inTimeServerID);
+               inTimeServerID++;
+            }
          }
 
          // Tidy up what we haven't closed yet
@@ -1204,10 +1214,32 @@ namespace mTimeSync_SP
             btnSyncNow.Enabled = true;
             mnuToolsSync.Text = "Sync!";
             btnStopSync.Enabled = false;
-            mnuToolsExit.Enabled = true;
+            mnuToolsExit.Enabled = inDisableExit != 1;
             myProgressBar.Visible = false;
-            mnuToolsOptions.Enabled = true;
-            mnuToolsServers.Enabled = true;
+            mnuToolsOptions.Enabled = inDisableOptions != 1;
+            mnuToolsServers.Enabled = inDisableServers != 1;
+         }
+      }
+
+      // Move stored server number inServerNo to the end of the list
+      private void myMoveServerToEnd(int inServerNo)
+      {
+         uint hKey = myRegistry.OpenKey("HKLM",stAppKey);
+         if (hKey != 0)
+         {
+            string stName = myRegistry.ReadString(hKey,"TimeServer" + inServerNo.ToString());
+            string stFormat = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo.ToString());
+            int inPort = myRegistry.ReadDWord(hKey,"TimeServerPort" + inServerNo.ToString());
+            for (int i = inServerNo; i < inTimeServers; i++)
+            {
+               myRegistry.WriteString(hKey,"TimeServer" + i.ToString(),"REG_SZ",myRegistry.ReadString(hKey,"TimeServer" + (i + 1).ToString()));
+               myRegistry.WriteString(hKey,"TimeServerString" + i.ToString(),"REG_SZ",myRegistry.ReadString(hKey,"TimeServerString" + (i + 1).ToString()));
+               myRegistry.WriteString(hKey,"TimeServerPort" + i.ToString(),"REG_DWORD",Convert.ToString(Convert.ToChar(myRegistry.ReadDWord(hKey,"TimeServerPort" + (i + 1).ToString()))));
+            }
+            myRegistry.WriteString(hKey,"TimeServer" + inTimeServers.ToString(),"REG_SZ",stName);
+            myRegistry.WriteString(hKey,"TimeServerString" + inTimeServers.ToString(),"REG_SZ",stFormat);
+            myRegistry.WriteString(hKey,"TimeServerPort" + inTimeServers.ToString(),"REG_DWORD",Convert.ToString(Convert.ToChar(inPort)));
+            myRegistry.CloseKey(hKey);
          }
       }
       private void myDisableControls()
