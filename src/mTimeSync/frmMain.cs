@@ -745,7 +745,7 @@ namespace mTimeSync
 			this.Menu = this.MainMenu;
 			this.Text = myAppName;
 			this.Resize += new System.EventHandler(this.frmMain_Resize);
-			this.Closing += new System.ComponentModel.CancelEventHandler(this.frmMain_Closing);
+			this.FormClosing += new FormClosingEventHandler(this.frmMain_Closing);
 			this.Load += new System.EventHandler(this.frmMain_Load);
 			this.Activated += new System.EventHandler(this.frmMain_Activated);
 		}
@@ -1012,7 +1012,12 @@ namespace mTimeSync
 
 		private void frmMain_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
+			// Application.Exit closes the form as well: let it
+			if (((FormClosingEventArgs) e).CloseReason == CloseReason.ApplicationExitCall) {
+				return;
+			}
 			e.Cancel = true;
+			this.Visible = false;
 			if (Convert.ToBoolean(inAllowClose)) {
 				CeRunAppAtTimeCancel(stAppPath, null);
 				myNotifyIcon.Remove();

@@ -400,7 +400,7 @@ namespace mTimeSync_SP
          this.Menu = this.mainMenu1;
          this.Text = "TimeSync";
          this.Resize += new System.EventHandler(this.frmMain_Resize);
-         this.Closing += new System.ComponentModel.CancelEventHandler(this.frmMain_Closing);
+         this.FormClosing += new FormClosingEventHandler(this.frmMain_Closing);
          this.Load += new System.EventHandler(this.frmMain_Load);
          this.Activated += new System.EventHandler(this.frmMain_Activated);
 
@@ -820,7 +820,13 @@ namespace mTimeSync_SP
       // Hide after load
       private void frmMain_Closing(object sender, System.ComponentModel.CancelEventArgs e)
       {
+         // Application.Exit closes the form as well: let it
+         if ( ((FormClosingEventArgs)e).CloseReason == CloseReason.ApplicationExitCall )
+         {
+            return;
+         }
          e.Cancel = true;
+         this.Visible = false;
          if ( Convert.ToBoolean(inAllowClose) )
          {
             Application.Exit();
