@@ -503,7 +503,7 @@ namespace mTimeSync_SP
 				// rebuilt, with the prefix recounted.
 				if (myData.EndsWith("m"))
 				{
-					string sSpace = myData.Substring(2);
+					string sSpace = myData.Substring(2, myData.Length - 4);
 					sSpace =Convert.ToString(sSpace.Length-1)+sSpace;
 					File.Delete(sTmp);
 					StreamWriter swTmp = new StreamWriter(sTmp,false);
