@@ -209,16 +209,23 @@ namespace mTimeSync.Tests
             return (T) o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
         }
 
+        // A form's own event handler, as the form wires it
+        public static EventHandler Get<T>(Form form, string name, bool handler)
+        {
+            return (EventHandler) Delegate.CreateDelegate(typeof(EventHandler), form, name);
+        }
+
         public T Get<T>(string name)
         {
             return Do(() => Get<T>(Form, name));
         }
 
-        public void Click(string name)
+        // Clicks a button or menu item of the main form or of another
+        public void Click(string name, Form form = null)
         {
             Post(() =>
             {
-                object control = Get<object>(Form, name);
+                object control = Get<object>(form ?? Form, name);
                 if (control is MenuItem) ((MenuItem) control).PerformClick(); else ((Button) control).PerformClick();
             });
         }
