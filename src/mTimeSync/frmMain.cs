@@ -1874,7 +1874,7 @@ namespace mTimeSync
 					NTPString = "";
 					for(int i = stString.Length, i2 = 0; i2 != i; i2++) {
 						NTPString = stString.Substring(i2, 1);
-						if(NTPString.CompareTo("!") < 0 || NTPString.CompareTo("z") > 0) {
+						if(string.CompareOrdinal(NTPString, "!") < 0 || string.CompareOrdinal(NTPString, "z") > 0) {
 							stString = stString.Replace(stString.Substring(i2,1), " ");
 						}
 					}

@@ -421,7 +421,7 @@ namespace mTimeSync
 						int inStreamLen = serverResponse.Length;
 						for (int j = 0; j != inStreamLen; j++) {
 							stCh = serverResponse.Substring(j, 1);
-							if (stCh.CompareTo("!") < 0 || stCh.CompareTo("z") > 0) { //"!" = chr(33), "z" = chr(122)
+							if (string.CompareOrdinal(stCh, "!") < 0 || string.CompareOrdinal(stCh, "z") > 0) { //"!" = chr(33), "z" = chr(122)
 								serverResponse = serverResponse.Replace(serverResponse.Substring(j, 1), " "); 
 							}
 						}

@@ -369,7 +369,7 @@ namespace mTimeSync_SP
                         // Any character that compares before "!" or after "z" becomes a space.
                         // Replace swaps every copy of that character, not just this one, but the
                         // length stays 64, so the index stays valid.
-                        if (strChar.CompareTo("!") < 0 || strChar.CompareTo("z") > 0)
+                        if (string.CompareOrdinal(strChar, "!") < 0 || string.CompareOrdinal(strChar, "z") > 0)
                         {
                             responseData = responseData.Replace(responseData.Substring(intIndex, 1), " ");
                         }

@@ -445,7 +445,7 @@ namespace mTimeSync_SP
           for (int i = 0; i != inLength; i++)
           {
             stChar = stReturnString.Substring(i, 1);
-            if (stChar.CompareTo("!") < 0 || stChar.CompareTo("z") > 0)
+            if (string.CompareOrdinal(stChar, "!") < 0 || string.CompareOrdinal(stChar, "z") > 0)
             {
               // Remove Character
               stReturnString = stReturnString.Replace (stReturnString.Substring (i, 1), " ");

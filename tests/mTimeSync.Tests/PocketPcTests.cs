@@ -312,7 +312,7 @@ namespace mTimeSync.Tests
 
                 app.Do(() => list.SelectedIndex = 0);
                 app.Click("btnTest");
-                Assert.Contains("03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
+                Assert.Contains("27-01-02 03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
 
                 app.Do(() => list.SelectedIndex = 0);
                 app.Click("btnEdit");
@@ -349,7 +349,7 @@ namespace mTimeSync.Tests
 
                 app.Do(() => server.Text = "127.0.0.1");
                 app.Post(() => App.Get<Button>(form, "btnTest").PerformClick());
-                Assert.Contains("03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
+                Assert.Contains("27-01-02 03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
 
                 app.Do(() => server.Text = "elsewhere");
                 app.Post(() => App.Get<Button>(form, "btnOK").PerformClick());

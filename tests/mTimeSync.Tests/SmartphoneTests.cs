@@ -234,7 +234,7 @@ namespace mTimeSync.Tests
 
                 app.Do(() => list.Items[0].Focused = true);
                 app.Click("btnTest", servers);
-                Assert.Contains("03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
+                Assert.Contains("27-01-02 03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
 
                 app.Do(() => list.Items[1].Focused = true);
                 app.Click("btnEdit", servers);
@@ -274,7 +274,7 @@ namespace mTimeSync.Tests
                 Assert.Equal("Enter server string...", app.Answer("OK"));
                 app.Do(() => App.Get<TextBox>(form, "txtServerString").Text = ".......yy-MM-dd HH:mm:ss");
                 app.Click("btnTest", form);
-                Assert.Contains("03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
+                Assert.Contains("27-01-02 03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
                 app.Do(() => App.Get<TextBox>(form, "txtServer").Text = "elsewhere");
                 app.Click("btnCancel", form);
                 Device.WaitFor(() => form.IsDisposed);
