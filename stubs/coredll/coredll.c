@@ -189,6 +189,9 @@ int RegSetValueEx(uint32_t hKey, const WCHAR *lpValueName, int Reserved, uint32_
 
 void *FindWindow(const WCHAR *lpClassName, const WCHAR *lpWindowName)
 {
+	char name[256];
+	narrow(lpWindowName, name, sizeof name);
+	device_log("FindWindow %s", name);
 	return NULL;
 }
 
