@@ -8,35 +8,17 @@ using Xunit;
 namespace mTimeSync.Tests
 {
     // The Pocket PC program, started as its Main starts it, on a new device each time
-    public class PocketPcTests
+    public class PocketPcTests : ProgramTests
     {
-        static readonly DateTime ServerTime = new DateTime(2027, 1, 2, 3, 4, 5);
-        const string ServerSet = "SetSystemTime 2027-01-02 03:04:05";
-        readonly Device device = new Device();
-
-        App Start(params string[] args)
+        protected override Type Program
         {
-            return new App(typeof(mTimeSync.frmMain), args);
-        }
-
-        // A device with one good daytime server and no automatic sync
-        Daytime Quiet()
-        {
-            Daytime server = new Daytime(Daytime.Nist(ServerTime));
-            device.Servers(server.Port);
-            device.Set("NoAutoSync", 1);
-            return server;
+            get { return typeof(mTimeSync.frmMain); }
         }
 
         // The user taps a tab: 1 Servers, 2 Sync, 3 Options
         static void Tab(App app, int index)
         {
             app.Do(() => app.Get<TabControl>("myTabControl").SelectedIndex = index);
-        }
-
-        static string Text(App app, string name)
-        {
-            return app.Do(() => App.Get<Control>(app.Form, name).Text);
         }
 
         [Fact]
@@ -52,26 +34,6 @@ namespace mTimeSync.Tests
                 Assert.Equal(4, app.Do(() => app.Get<ListBox>("myListBox").Items.Count));
                 Assert.Equal("Trial time remaining: 15 days", Text(app, "lblDays"));
                 Assert.True(app.Do(() => app.Get<Button>("btnSyncNow").Enabled));
-            }
-        }
-
-        [Fact]
-        public void SwitchMMinimizes()
-        {
-            Quiet();
-            using (Start("m"))
-                Assert.Contains("ShowWindow (nil) 6", device.Log);
-        }
-
-        [Fact]
-        public void SwitchNSyncsAtStartAndXExitsAfter()
-        {
-            Quiet();
-            using (App app = Start("n", "x"))
-            {
-                Device.WaitFor(() => !app.Running);
-                Assert.Contains(ServerSet, device.Log);
-                Assert.NotEqual("", device.Text("LastSync"));
             }
         }
 
@@ -99,45 +61,6 @@ namespace mTimeSync.Tests
                 Assert.StartsWith("Wait for the background Sync", app.Answer("OK"));
                 Assert.Equal("Error: Demo has expired!", app.Answer("OK"));
                 Assert.DoesNotContain("SetTimeZoneInformation", device.Log);
-            }
-        }
-
-        [Fact]
-        public void ExpiredTrialAndWrongCodeDisableSync()
-        {
-            Quiet();
-            EvveRix.Registration.Registration registration = new EvveRix.Registration.Registration();
-            device.Set("Default", registration.Hash(DateTime.Today.AddDays(-16).ToShortDateString()), Device.TrialKey, "HKCR");
-            device.Set("Registration", "0123456789ABCDEFGHIJ");
-            using (App app = Start())
-            {
-                Assert.Equal("This software is Unregistered", Text(app, "lblRegistered"));
-                Assert.Equal("Trial time remaining: 0 days", Text(app, "lblDays"));
-                Assert.False(app.Do(() => app.Get<Button>("btnSyncNow").Enabled));
-                Assert.False(app.Do(() => app.Get<MenuItem>("mnuToolsSync").Enabled));
-            }
-        }
-
-        [Fact]
-        public void RegistrationScreenSavesOrCancels()
-        {
-            Quiet();
-            using (App app = Start())
-            {
-                app.Click("mnuToolsRegistration");
-                Form form = App.Open(typeof(mTimeSync.frmRegistration));
-                app.Do(() => App.Get<TextBox>(form, "txtCode").Text = "WRONG");
-                app.Do(() => App.Get<Button>(form, "btnOK").PerformClick());
-                Assert.Equal("WRONG", device.Text("Registration"));
-                app.Do(() => app.Form.Activate());
-                Assert.Equal("This software is Unregistered", Text(app, "lblRegistered"));
-
-                app.Click("mnuToolsRegistration");
-                form = App.Open(typeof(mTimeSync.frmRegistration));
-                Assert.Equal("WRONG", app.Do(() => App.Get<TextBox>(form, "txtCode").Text));
-                app.Do(() => App.Get<TextBox>(form, "txtCode").Text = "OTHER");
-                app.Do(() => App.Get<Button>(form, "btnCancel").PerformClick());
-                Assert.Equal("WRONG", device.Text("Registration"));
             }
         }
 

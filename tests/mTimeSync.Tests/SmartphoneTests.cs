@@ -8,33 +8,11 @@ using Xunit;
 namespace mTimeSync.Tests
 {
     // The Smartphone program, started as its Main starts it, on a new device each time
-    public class SmartphoneTests
+    public class SmartphoneTests : ProgramTests
     {
-        static readonly DateTime ServerTime = new DateTime(2027, 1, 2, 3, 4, 5);
-        const string ServerSet = "SetSystemTime 2027-01-02 03:04:05";
-        readonly Device device = new Device();
-
-        App Start(params string[] args)
+        protected override Type Program
         {
-            return new App(typeof(mTimeSync_SP.frmMain), args);
-        }
-
-        Daytime Quiet()
-        {
-            Daytime server = new Daytime(Daytime.Nist(ServerTime));
-            device.Servers(server.Port);
-            device.Set("NoAutoSync", 1);
-            return server;
-        }
-
-        static string Text(App app, string name, Form form = null)
-        {
-            return app.Do(() => App.Get<Control>(form ?? app.Form, name).Text);
-        }
-
-        static bool Enabled(App app, string name)
-        {
-            return app.Do(() => app.Get<MenuItem>(name).Enabled);
+            get { return typeof(mTimeSync_SP.frmMain); }
         }
 
         [Fact]
@@ -51,64 +29,6 @@ namespace mTimeSync.Tests
                 // Last and Next Sync show in the device's font: a line fits in the label
                 foreach (string name in new[] { "lblLastSync", "lblNextSync" })
                     Assert.True(app.Do(() => App.Get<Label>(app.Form, name).PreferredHeight <= App.Get<Label>(app.Form, name).Height), name);
-            }
-        }
-
-        [Fact]
-        public void SwitchMMinimizes()
-        {
-            Quiet();
-            using (Start("m"))
-                Assert.Contains("ShowWindow (nil) 6", device.Log);
-        }
-
-        [Fact]
-        public void SwitchNSyncsAtStartAndXExitsAfter()
-        {
-            Quiet();
-            using (App app = Start("n", "x"))
-            {
-                Device.WaitFor(() => !app.Running);
-                Assert.Contains(ServerSet, device.Log);
-                Assert.NotEqual("", device.Text("LastSync"));
-            }
-        }
-
-        [Fact]
-        public void ExpiredTrialAndWrongCodeDisableSync()
-        {
-            Quiet();
-            EvveRix.Registration.Registration registration = new EvveRix.Registration.Registration();
-            device.Set("Default", registration.Hash(DateTime.Today.AddDays(-16).ToShortDateString()), Device.TrialKey, "HKCR");
-            device.Set("Registration", "0123456789ABCDEFGHIJ");
-            using (App app = Start())
-            {
-                Assert.Equal("This software is Unregistered", Text(app, "lblRegistered"));
-                Assert.Equal("Trial time remaining: 0 days", Text(app, "lblDays"));
-                Assert.False(Enabled(app, "mnuToolsSync"));
-                Assert.False(Enabled(app, "btnSyncNow"));
-            }
-        }
-
-        [Fact]
-        public void RegistrationScreenSavesOrCancels()
-        {
-            Quiet();
-            using (App app = Start())
-            {
-                app.Click("mnuToolsRegistration");
-                Form form = App.Open(typeof(mTimeSync_SP.frmRegistration));
-                app.Do(() => App.Get<TextBox>(form, "txtCode").Text = "WRONG");
-                app.Do(() => App.Get<MenuItem>(form, "btnOK").PerformClick());
-                Assert.Equal("WRONG", device.Text("Registration"));
-                app.Do(() => app.Form.Activate());
-                Assert.Equal("This software is Unregistered", Text(app, "lblRegistered"));
-
-                app.Click("mnuToolsRegistration");
-                form = App.Open(typeof(mTimeSync_SP.frmRegistration));
-                app.Do(() => App.Get<TextBox>(form, "txtCode").Text = "OTHER");
-                app.Do(() => App.Get<MenuItem>(form, "btnCancel").PerformClick());
-                Assert.Equal("WRONG", device.Text("Registration"));
             }
         }
 
