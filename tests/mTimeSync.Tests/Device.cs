@@ -210,7 +210,7 @@ namespace mTimeSync.Tests
         }
 
         // A form's own event handler, as the form wires it
-        public static EventHandler Get<T>(Form form, string name, bool handler)
+        public static EventHandler Handler(Form form, string name)
         {
             return (EventHandler) Delegate.CreateDelegate(typeof(EventHandler), form, name);
         }

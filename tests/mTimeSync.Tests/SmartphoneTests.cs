@@ -162,7 +162,7 @@ namespace mTimeSync.Tests
                 Assert.Equal("1313", Text(app, "txtServerPort", form));
                 app.Do(() => App.Get<MenuItem>(form, "btnCancel").PerformClick());
 
-                app.Post(() => App.Get<EventHandler>(servers, "myListView_ItemActivate", true)(list, EventArgs.Empty));
+                app.Post(() => App.Handler(servers, "myListView_ItemActivate")(list, EventArgs.Empty));
                 form = App.Open(typeof(mTimeSync_SP.frmServer));
                 Assert.Equal("localhost", Text(app, "txtServer", form));
                 app.Do(() => App.Get<MenuItem>(form, "btnCancel").PerformClick());
