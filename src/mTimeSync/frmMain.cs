@@ -856,21 +856,6 @@ namespace mTimeSync
 		private void frmMain_Activated(object sender, System.EventArgs e)
 		{
 			myInputPanel.Enabled = false;
-			if(myListBox.SelectedIndex >= 0)
-			{
-				btnDelete.Enabled = true;
-				btnDown.Enabled = true;
-				btnEdit.Enabled = true;
-				btnTest.Enabled = true;
-				btnUp.Enabled = true;
-			} else {
-				btnDelete.Enabled = false;
-				btnDown.Enabled = false;
-				btnEdit.Enabled = false;
-				btnTest.Enabled = false;
-				btnUp.Enabled = false;
-			}
-
 			if (!boThreadRunning) {
 				boThreadRunning = true;
 				boLicensed = false;
@@ -959,6 +944,20 @@ namespace mTimeSync
 				}
 				this.frmMain_Resize(null, null);
 				boThreadRunning = false;
+			}
+			if(myListBox.SelectedIndex >= 0)
+			{
+				btnDelete.Enabled = true;
+				btnDown.Enabled = true;
+				btnEdit.Enabled = true;
+				btnTest.Enabled = true;
+				btnUp.Enabled = true;
+			} else {
+				btnDelete.Enabled = false;
+				btnDown.Enabled = false;
+				btnEdit.Enabled = false;
+				btnTest.Enabled = false;
+				btnUp.Enabled = false;
 			}
 			
 

@@ -243,6 +243,9 @@ namespace mTimeSync.Tests
                 Assert.Equal(good.Port.ToString(), app.Do(() => App.Get<TextBox>(form, "txtServerPort").Text));
                 app.Do(() => App.Get<Button>(form, "btnOK").PerformClick());
                 Assert.True(form.IsDisposed);
+                app.Do(() => app.Form.Activate());
+                Device.WaitFor(() => !app.Do(() => app.Get<Button>("btnDelete").Enabled));
+                Assert.Equal(-1, app.Do(() => list.SelectedIndex));
 
                 app.Do(() => list.SelectedIndex = 1);
                 app.Click("btnDelete");
