@@ -26,9 +26,9 @@ namespace mTimeSync.Tests
                 Assert.NotEqual("", device.Text("Default", Device.TrialKey, "HKCR"));
                 Assert.Equal("Trial time remaining: 15 days", Text(app, "lblDays"));
                 Assert.Equal(new[] { "Sync!", "Tools" }, app.Do(() => app.Form.Menu.MenuItems.Cast<MenuItem>().Select(m => m.Text).ToArray()));
-                // Last and Next Sync show in the device's font: a line fits in the label
-                foreach (string name in new[] { "lblLastSync", "lblNextSync" })
-                    Assert.True(app.Do(() => App.Get<Label>(app.Form, name).PreferredHeight <= App.Get<Label>(app.Form, name).Height), name);
+                // The status lines show whole in the device's font: one line fits in each label
+                foreach (string name in new[] { "lblSync", "lblLastSync", "lblNextSync", "lblRegistered" })
+                    Assert.True(app.Do(() => { Label label = App.Get<Label>(app.Form, name); return label.Font.Height <= label.Height && label.PreferredWidth <= label.Width; }), name);
             }
         }
 
