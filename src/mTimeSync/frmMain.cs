@@ -1255,7 +1255,7 @@ namespace mTimeSync
 	
 			lblNextSync.Text = "Next Sync: " + daNextSync.ToShortDateString() + " " + daNextSync.ToShortTimeString();
 	
-			stAppPath = Assembly.GetExecutingAssembly().GetName().CodeBase.ToString();
+			stAppPath = Assembly.GetExecutingAssembly().Location.ToString();
 
 			// Minimize program
 			IntPtr myIntPtr;
@@ -1289,7 +1289,7 @@ namespace mTimeSync
 
 		private void mySoundSync()
 		{
-			string stWFLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\sync_ok.wav";
+			string stWFLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sync_ok.wav");
 			EvveRix.Sound.Sound s = new EvveRix.Sound.Sound(stWFLocation);
 			s.Play();
 			stWFLocation = null;
@@ -1298,7 +1298,7 @@ namespace mTimeSync
 
 		private void mySoundFail()
 		{
-			string stWFlocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\sync_fail.wav";
+			string stWFlocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sync_fail.wav");
 			EvveRix.Sound.Sound s = new EvveRix.Sound.Sound(stWFlocation);
 			s.Play();
 			stWFlocation = null;
@@ -1682,7 +1682,7 @@ namespace mTimeSync
 				string linktarget = delinkfile.ReadLine();
 				delinkfile.Close();
 				if (!linktarget.EndsWith(@"m")) {
-					string newlink = "\"" + Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\" " + "m";
+					string newlink = "\"" + Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\" " + "m";
 					newlink = Convert.ToString(newlink.Length) + "#" + newlink;
 					File.Delete(delinkname);
 					StreamWriter newlinkfile = new StreamWriter(delinkname, false);
@@ -1702,7 +1702,7 @@ namespace mTimeSync
 				string linktarget = delinkfile.ReadLine();
 				delinkfile.Close();
 				if (linktarget.EndsWith(@"m")) {
-					string newlink = "\"" + Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\"";
+					string newlink = "\"" + Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\"";
 					newlink = Convert.ToString(newlink.Length) + "#" + newlink;
 					File.Delete(delinkname);
 					StreamWriter newlinkfile = new StreamWriter(delinkname, false);

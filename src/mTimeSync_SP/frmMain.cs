@@ -535,7 +535,7 @@ namespace mTimeSync_SP
          lblNextSync.Text = "Next Sync: " + daNextSync.ToShortDateString() + " " + daNextSync.ToShortTimeString();
 
          // Application Startup/Install Info
-         stAppPath = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase.ToString();
+         stAppPath = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
 
          // User selected mimine on startup
          if (boMinimise)
@@ -861,8 +861,8 @@ namespace mTimeSync_SP
       // Play sync ok sound
       private void mySoundSync()
       {
-         string stFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-         stFile += "\\sync_ok.wav";
+         string stFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+         stFile = System.IO.Path.Combine(stFile, "sync_ok.wav");
          Sound mySound = new Sound(stFile);
          mySound.Play(); 
          mySound = null;
@@ -872,8 +872,8 @@ namespace mTimeSync_SP
       // Play sync fail sound
       private void mySoundFail()
       {
-         string stFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-         stFile += "\\sync_fail.wav";
+         string stFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+         stFile = System.IO.Path.Combine(stFile, "sync_fail.wav");
          Sound mySound = new Sound(stFile);
          mySound.Play(); 
          mySound = null;
@@ -1281,7 +1281,7 @@ namespace mTimeSync_SP
             sr.Close();
             if ( line.EndsWith("m") == false )
             {
-               string txtRecord = "\""+Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)+"\" " + "m";
+               string txtRecord = "\""+Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location)+"\" " + "m";
                txtRecord = Convert.ToString(txtRecord.Length) + "#" + txtRecord;
                File.Delete(path);
                StreamWriter sw = new StreamWriter(path, false);
@@ -1305,7 +1305,7 @@ namespace mTimeSync_SP
             sr.Close();
             if ( line.EndsWith("m") == true )
             {
-               string txtRecord = "\""+Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)+"\"";
+               string txtRecord = "\""+Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location)+"\"";
                txtRecord = Convert.ToString(txtRecord.Length) + "#" + txtRecord;
                File.Delete(path);
                StreamWriter sw = new StreamWriter(path, false);

@@ -96,8 +96,8 @@ namespace mTimeSync.Tests
                 Assert.StartsWith("Last Sync: " + DateTime.Now.ToShortDateString(), Text(app, "lblLastSync"));
                 DateTime next = DateTime.Now.AddMinutes(60);
                 Assert.Equal("Next Sync: " + next.ToShortDateString() + " " + next.ToShortTimeString(), Text(app, "lblNextSync"));
-                Assert.Contains("/mTimeSync.exe " + next.ToString("yyyy-MM-dd HH:mm"), device.Log);
-                Assert.Contains("sync_ok.wav", device.Log);
+                Assert.Contains("CeRunAppAtTime " + Beside("mTimeSync.exe") + " " + next.ToString("yyyy-MM-dd HH:mm"), device.Log);
+                Assert.Contains("PlaySound " + Beside("sync_ok.wav") + " ", device.Log);
                 Assert.StartsWith(DateTime.Now.ToShortDateString(), device.Text("LastSync"));
                 Assert.False(app.Do(() => app.Get<ProgressBar>("myProgressBar").Visible));
                 Assert.True(app.Do(() => app.Get<Button>("btnSyncNow").Enabled));
@@ -118,7 +118,7 @@ namespace mTimeSync.Tests
                     app.WaitIdle();
                     Assert.Equal(3, bad.Connections);
                     Assert.Equal("Not Synchronized", Text(app, "lblStatus"));
-                    Assert.Contains("sync_fail.wav", device.Log);
+                    Assert.Contains("PlaySound " + Beside("sync_fail.wav") + " ", device.Log);
                     Assert.DoesNotContain("SetSystemTime", device.Log);
                 }
             }
@@ -305,10 +305,10 @@ namespace mTimeSync.Tests
             using (Daytime good = Quiet())
             using (App app = Start())
             {
-                Assert.EndsWith("\" m", File.ReadAllText("/Windows/StartUp/mTimeSync.lnk"));
+                Assert.Equal(Shortcut("mTimeSync.exe", " m"), File.ReadAllText("/Windows/StartUp/mTimeSync.lnk"));
                 Tab(app, 3);
                 app.Tap("chkMinimize");
-                Assert.EndsWith("mTimeSync.exe\"", File.ReadAllText("/Windows/StartUp/mTimeSync.lnk"));
+                Assert.Equal(Shortcut("mTimeSync.exe", ""), File.ReadAllText("/Windows/StartUp/mTimeSync.lnk"));
                 Assert.Equal(1, device.Number("NoMinimize"));
 
                 Tab(app, 2);
@@ -319,7 +319,7 @@ namespace mTimeSync.Tests
                 Tab(app, 3);
                 app.Tap("chkWakeDevice");
                 Assert.Equal(1, device.Number("DoNotWake"));
-                Assert.EndsWith("mTimeSync.exe cancel\n", device.Log);
+                Assert.EndsWith("CeRunAppAtTime " + Beside("mTimeSync.exe") + " cancel\n", device.Log);
                 app.Tap("chkDisableAudio");
                 Assert.Equal(1, device.Number("DisableAudio"));
                 Tab(app, 0);
@@ -327,7 +327,7 @@ namespace mTimeSync.Tests
                 app.WaitIdle();
                 Assert.Contains(ServerSet, device.Log);
                 Assert.DoesNotContain("PlaySound", device.Log);
-                Assert.DoesNotContain("CeRunAppAtTime file://" + AppDomain.CurrentDomain.BaseDirectory + "mTimeSync.exe 2", device.Log);
+                Assert.DoesNotContain("CeRunAppAtTime " + Beside("mTimeSync.exe") + " 2", device.Log);
 
                 Tab(app, 3);
                 app.Tap("chkAllowClose");

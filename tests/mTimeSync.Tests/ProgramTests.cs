@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -25,6 +26,19 @@ namespace mTimeSync.Tests
             device.Servers(server.Port);
             device.Set("NoAutoSync", 1);
             return server;
+        }
+
+        // A file beside the program, as the program names it to the device
+        protected static string Beside(string file)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+        }
+
+        // The StartUp shortcut to a program: its character count, then the command
+        protected static string Shortcut(string exe, string switches)
+        {
+            string command = "\"" + Beside(exe) + "\"" + switches;
+            return command.Length + "#" + command;
         }
 
         protected static string Text(App app, string name, Form form = null)

@@ -64,8 +64,8 @@ namespace mTimeSync.Tests
                     Assert.Equal("Synchronized", Text(app, "lblSync"));
                     DateTime next = DateTime.Now.AddMinutes(60);
                     Assert.Equal("Next Sync: " + next.ToShortDateString() + " " + next.ToShortTimeString(), Text(app, "lblNextSync"));
-                    Assert.Contains("/mTimeSync_SP.exe " + next.ToString("yyyy-MM-dd HH:mm"), device.Log);
-                    Assert.Contains("sync_ok.wav", device.Log);
+                    Assert.Contains("CeRunAppAtTime " + Beside("mTimeSync_SP.exe") + " " + next.ToString("yyyy-MM-dd HH:mm"), device.Log);
+                    Assert.Contains("PlaySound " + Beside("sync_ok.wav") + " ", device.Log);
                     Assert.StartsWith("Last Sync: " + DateTime.Now.ToShortDateString(), Text(app, "lblLastSync"));
                     Assert.StartsWith(DateTime.Now.ToShortDateString(), device.Text("LastSync"));
 
@@ -75,7 +75,7 @@ namespace mTimeSync.Tests
                     app.WaitIdle();
                     Assert.Equal("Not Synchronized", Text(app, "lblSync"));
                     Assert.Equal(1, device.Log.Split('\n').Count(l => l.StartsWith("SetSystemTime")));
-                    Assert.Contains("sync_fail.wav", device.Log);
+                    Assert.Contains("PlaySound " + Beside("sync_fail.wav") + " ", device.Log);
                 }
             }
         }
@@ -215,7 +215,7 @@ namespace mTimeSync.Tests
                 Form form = App.Open(typeof(mTimeSync_SP.frmOptions));
                 string[] names = { "cmbStartSyncing", "cmbSyncEvery", "cmbRetries", "cmbDialIfNotConnected", "cmbWakeDevice", "cmbDisableAudio", "cmbAllowClose", "cmbMinimize", "cmbMoveDown" };
                 Assert.Equal(new[] { "No", "60 mins", "0", "Yes", "Yes", "Yes", "No", "Yes", "Yes" }, names.Select(n => Text(app, n, form)).ToArray());
-                Assert.EndsWith("\" m", File.ReadAllText("/Storage/Windows/StartUp/mTimeSync.lnk"));
+                Assert.Equal(Shortcut("mTimeSync_SP.exe", " m"), File.ReadAllText("/Storage/Windows/StartUp/mTimeSync.lnk"));
 
                 app.Do(() => App.Get<Control>(form, "cmbWakeDevice").Focus());
                 Assert.Equal(-44, app.Do(() => App.Get<Panel>(form, "panel1").Top));
@@ -230,7 +230,7 @@ namespace mTimeSync.Tests
                 app.Click("btnOK", form);
                 Device.WaitFor(() => device.Number("NoAutoSync") == 0);
                 Assert.Equal(new[] { 90, 3, 1, 1, 0, 1, 1, 1 }, new[] { "SyncEvery", "Retries", "NoDial", "DoNotWake", "DisableAudio", "AllowClose", "NoMinimize", "DoNotMoveDown" }.Select(device.Number).ToArray());
-                Assert.EndsWith("mTimeSync_SP.exe\"", File.ReadAllText("/Storage/Windows/StartUp/mTimeSync.lnk"));
+                Assert.Equal(Shortcut("mTimeSync_SP.exe", ""), File.ReadAllText("/Storage/Windows/StartUp/mTimeSync.lnk"));
             }
         }
 
