@@ -149,7 +149,7 @@ static FILE *open_value(uint32_t hKey, const WCHAR *lpValueName, const char *mod
 	return fopen(path, mode);
 }
 
-/* The callers' buffers are arrays of wide characters, so a byte count is rounded up to one. */
+/* A value larger than the caller's byte count is not copied: the answer is ERROR_MORE_DATA. */
 int RegQueryValueEx(uint32_t hKey, const WCHAR *lpValueName, int lpReserved, uint32_t *lpType, uint8_t *lpData, int *lpcbData)
 {
 	uint8_t data[65536];
@@ -159,9 +159,9 @@ int RegQueryValueEx(uint32_t hKey, const WCHAR *lpValueName, int lpReserved, uin
 	FILE *f = open_value(hKey, lpValueName, "rb");
 	if (f && fscanf(f, "%u", &type) == 1 && fgetc(f) == '\n') {
 		int size = (int) fread(data, 1, sizeof data, f);
-		int room = lpcbData ? (*lpcbData + 1) / 2 * 2 : 0;
+		int room = lpcbData ? *lpcbData : 0;
 		if (lpType) *lpType = type;
-		if (lpData) memcpy(lpData, data, size < room ? size : room);
+		if (lpData && size <= room) memcpy(lpData, data, size);
 		rc = lpData && size > room ? ERROR_MORE_DATA : 0;
 		if (lpcbData) *lpcbData = size;
 	}

@@ -7,7 +7,7 @@ namespace mTimeSync.Tests
     public class LibraryTests
     {
         [Fact]
-        public void RegistryKeepsStringsAndPortsAndOpensOnlyExistingKeys()
+        public void RegistryKeepsStringsAndNumbersAndOpensOnlyExistingKeys()
         {
             Device device = new Device(false);
             EvveRix.Registry.Registry registry = device.Registry;
@@ -19,6 +19,9 @@ namespace mTimeSync.Tests
             registry.WriteString(key, "TimeServerPort1", "REG_DWORD", Convert.ToString(Convert.ToChar(1313)));
             Assert.Equal("127.0.0.1", registry.ReadString(key, "TimeServer1"));
             Assert.Equal(1313, registry.ReadDWord(key, "TimeServerPort1"));
+            // A four-byte DWORD, as an installer writes it: 100000 = 0x000186A0
+            registry.WriteString(key, "SyncEvery", "REG_DWORD", "\u86A0\u0001");
+            Assert.Equal(100000, registry.ReadDWord(key, "SyncEvery"));
             Assert.Equal("", registry.ReadString(key, "Missing"));
             Assert.Equal(0, registry.ReadDWord(key, "Missing"));
             registry.CloseKey(key);

@@ -166,14 +166,14 @@ namespace EvveRix.Registry
 
     public int ReadDWord(uint hKey, string stValue)
     {
-      int inLenB = 1;
+      int inLenB = 4;
       uint lngType = 4;           // REG_DWORD
 
       char[] chrData = new char[inLenB];
 
       Registry.RegQueryValueEx(hKey, stValue,0,ref lngType,chrData,ref inLenB);
 
-      int lngResult = Convert.ToInt32(chrData[0]);
+      int lngResult = Convert.ToInt32(chrData[0]) | Convert.ToInt32(chrData[1]) << 16;
       return lngResult;
     }
 	}
