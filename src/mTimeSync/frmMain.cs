@@ -757,7 +757,9 @@ namespace mTimeSync
 			if (myIntPtr.ToInt32() == 0) {
 				try {
 					Application.Run(new frmMain(stArgArray));
-				} catch {}
+				} catch (Exception ex) {
+					MessageBox.Show(ex.Message, myAppName);
+				}
 			} else {
 				SetForegroundWindow(myIntPtr);
 			}
@@ -1065,6 +1067,8 @@ namespace mTimeSync
 				swLogFile.WriteLine(DateTime.Now.ToString() + @": Icon added");
 			}
 			
+			stAppPath = Assembly.GetExecutingAssembly().Location.ToString();
+
 			// Retrieve registry values
 			if (boLogging)
 			{
@@ -1097,7 +1101,7 @@ namespace mTimeSync
 				if (stLastSync.Length > 0) {
 					daLastAttemptedSync = Convert.ToDateTime(stLastSync);
 					daNextSync = daLastAttemptedSync.AddMinutes(inSyncEvery);
-					if (inDoNotWake==0) {
+					if (myRegistry.ReadDWord(inKey, "DoNotWake") == 0) {
 						mySetWakeUp(daNextSync);
 					}
 					lblLastSync.Text = "Last Sync: " + stLastSync;
@@ -1254,8 +1258,6 @@ namespace mTimeSync
 			}
 	
 			lblNextSync.Text = "Next Sync: " + daNextSync.ToShortDateString() + " " + daNextSync.ToShortTimeString();
-	
-			stAppPath = Assembly.GetExecutingAssembly().Location.ToString();
 
 			// Minimize program
 			IntPtr myIntPtr;
@@ -1430,6 +1432,7 @@ namespace mTimeSync
 							connected = true;
 						} catch {
 							connected = false;
+							tcpCli.Close();
 							Message = "Failed: " + stServer + " (" + Convert.ToString(inRetry + 1) + ")...";
 							lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
 						}
@@ -1456,6 +1459,7 @@ namespace mTimeSync
 								boTimeServer = true;
 							} catch {
 								boTimeServer = false;
+								tcpCli.Close();
 								Message = "Failed: " + stServer + " (" + Convert.ToString(inRetry + 1) + ")...";
 								lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
 							}
@@ -1546,10 +1550,13 @@ namespace mTimeSync
 					inRetry = inRetry + 1;
 				}
 				if(!boSyncDone && (inDoNotMoveDown == 0) && (!boStopSync)) {
-					for(int iInner = 1; iInner <= myListBox.Items.Count - 1; iInner++) {
-						myListBox.SelectedIndex = iInner - 1;
-						btnDown_Click(null, null);
-					}
+					// The list and its buttons belong to the form's thread
+					myListBox.Invoke(new EventHandler(delegate {
+						for(int iInner = 1; iInner <= myListBox.Items.Count - 1; iInner++) {
+							myListBox.SelectedIndex = iInner - 1;
+							btnDown_Click(null, null);
+						}
+					}));
 					inRemoved++;
 					myListBox.Invoke(new EventHandler(myListBoxRefresher));
 				}
@@ -1845,6 +1852,7 @@ namespace mTimeSync
 				try
 				{
 					HttpWebResponse ourResponse = (HttpWebResponse) ourRequest.GetResponse();
+					ourResponse.Close();
 				} catch {}
 			}
 
@@ -1859,6 +1867,7 @@ namespace mTimeSync
 				boTimeServer = true;
 			} catch {
 				boTimeServer = false;
+				tcpCli.Close();
 				MessageBox.Show("Failed to connect: " + stServer, myAppName, MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			}
             
@@ -1880,6 +1889,7 @@ namespace mTimeSync
 					stString = stString.TrimEnd(new char[0]);
 					MessageBox.Show("NTP stream: '" + stString + "'", myAppName, MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
 				} catch {
+					tcpCli.Close();
 					MessageBox.Show("Failed to read NTP stream.", myAppName, MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 				}
 			}

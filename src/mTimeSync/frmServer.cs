@@ -235,12 +235,15 @@ namespace mTimeSync
 			if (this.boTouched) {
 				if (this.txtServer.Text.Length == 0) { 
 					MessageBox.Show("Enter server name...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+					e.Cancel = true;
 					return; }
 				if (this.txtServerString.Text.Length == 0) { 
 					MessageBox.Show("Enter server string...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+					e.Cancel = true;
 					return; }
-				if (this.txtServerPort.Text.Length == 0) { 
+				if (this.txtServerPort.Text.Length == 0 || !UInt16.TryParse(this.txtServerPort.Text, out _)) { 
 					MessageBox.Show("Enter server port...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+					e.Cancel = true;
 					return; }
 				DialogResult res = MessageBox.Show("Save changes?", frmServer.myAppName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
 				if (res == DialogResult.Yes) {
@@ -248,9 +251,8 @@ namespace mTimeSync
 					uint hKeyApp = this.myRegistry.OpenKey("HKLM", frmServer.stAppKey);
 					if (hKeyApp != 0) { 
 						// The port goes in as a one-character string whose character code is the
-						// port number, so 37 becomes "%". A non-numeric port throws
-						// FormatException, and a value outside 0 to 65535 throws
-						// OverflowException.
+						// port number, so 37 becomes "%". The check above lets only a number from 0
+						// to 65535 through.
 						string st = Convert.ToString( Convert.ToChar(System.Convert.ToInt32(this.txtServerPort.Text)) );
 						this.myRegistry.WriteString(hKeyApp, "TimeServerPort" + this.inServer.ToString(), "REG_DWORD", st);
 						st = this.txtServer.Text;
@@ -284,7 +286,7 @@ namespace mTimeSync
 				if (this.txtServerString.Text.Length == 0) { 
 					MessageBox.Show("Enter server string...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					return; }
-				if (this.txtServerPort.Text.Length == 0) { 
+				if (this.txtServerPort.Text.Length == 0 || !UInt16.TryParse(this.txtServerPort.Text, out _)) { 
 					MessageBox.Show("Enter server port...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					return; }
 				DialogResult res = MessageBox.Show("Save changes?", frmServer.myAppName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
@@ -363,14 +365,15 @@ namespace mTimeSync
 					inNoDial = this.myRegistry.ReadDWord(hKeyApp, "NoDial");
 				}
 				this.myRegistry.CloseKey(hKeyApp);
-				// Any error from the request is swallowed and the response is never used. The
+				// Any error from the request is swallowed and the response is closed unread. The
 				// request only prompts the device to bring up a connection before the socket
 				// opens.
 				if (inNoDial == 0) { //Only connect if connection auto-connect is enabled
 					HttpWebRequest req = (HttpWebRequest)WebRequest.Create ("http://www.vendor.example");
 					req.Timeout=10;
 					try {
-						HttpWebResponse resp = (HttpWebResponse)req.GetResponse (); }
+						HttpWebResponse resp = (HttpWebResponse)req.GetResponse ();
+						resp.Close(); }
 					catch {
 					}
 				}
@@ -396,6 +399,7 @@ namespace mTimeSync
 				iRead = true; }
 			catch {
 				iRead = false;
+				soTCPClient.Close();
 				MessageBox.Show("Failed to connect: " + stServerName, frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1); } 
 
 			if (iRead == true) {
@@ -430,6 +434,7 @@ namespace mTimeSync
 						serverResponse = serverResponse.TrimEnd();
 					MessageBox.Show("NTP stream: '" + serverResponse + "'", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
 				} catch {
+					soTCPClient.Close();
 					MessageBox.Show("Failed to read NTP stream.", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 				}
 			}

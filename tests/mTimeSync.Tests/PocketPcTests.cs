@@ -289,6 +289,18 @@ namespace mTimeSync.Tests
                 app.Do(() => app.Get<ListBox>("myListBox").SelectedIndex = 0);
                 app.Click("btnEdit");
                 form = App.Open(typeof(mTimeSync.frmServer));
+                // A port that is no number, or a blank field, keeps the form open with a warning
+                TextBox port = app.Do(() => App.Get<TextBox>(form, "txtServerPort"));
+                app.Do(() => port.Text = "abc");
+                app.Post(() => App.Get<Button>(form, "btnOK").PerformClick());
+                Assert.Equal("Enter server port...", app.Answer("OK"));
+                app.Post(() => form.Close());
+                Assert.Equal("Enter server port...", app.Answer("OK"));
+                app.Do(() => port.Text = good.Port.ToString());
+                app.Do(() => App.Get<TextBox>(form, "txtServer").Text = "");
+                app.Post(() => form.Close());
+                Assert.Equal("Enter server name...", app.Answer("OK"));
+                Assert.False(form.IsDisposed);
                 app.Do(() => App.Get<TextBox>(form, "txtServer").Text = "elsewhere");
                 app.Post(() => form.Close());
                 Assert.Equal("Save changes?", app.Answer("Yes"));
