@@ -423,8 +423,9 @@ namespace mTimeSync_SP
             {
                Application.Run(new frmMain(stArgArray));  
             }            
-            catch
+            catch (Exception ex)
             {
+               MessageBox.Show(ex.Message, myAppName);
             }            
          }
          else
@@ -609,6 +610,7 @@ namespace mTimeSync_SP
             if (hKey != 0)
             {
                stRegistration = myRegistry.ReadString(hKey,"Registration");
+               inDoNotWake = myRegistry.ReadDWord(hKey,"DoNotWake");
                inSyncEvery = myRegistry.ReadDWord(hKey,"SyncEvery");
                if ( inSyncEvery == 0 )
                {
@@ -640,7 +642,6 @@ namespace mTimeSync_SP
                inNoAutoSync = myRegistry.ReadDWord(hKey,"NoAutoSync");
                inAllowClose = myRegistry.ReadDWord(hKey,"AllowClose");
                inDoNotMoveDown = myRegistry.ReadDWord(hKey,"DoNotMoveDown");
-               inDoNotWake = myRegistry.ReadDWord(hKey,"DoNotWake");
                inNoDial = myRegistry.ReadDWord(hKey,"NoDial");
                inDisableAudio = myRegistry.ReadDWord(hKey,"DisableAudio");
                inTimeServers = myRegistry.ReadDWord(hKey,"TimeServers");
@@ -1019,6 +1020,7 @@ namespace mTimeSync_SP
                   {
                      // Time server error..
                      boLIVE1 = false;
+                     tcpclientTIME.Close();
                      Message = "Failed: " + stTimeServerName + " (" + Convert.ToString(inRetry+1) + ")...";
                      lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
                   }
@@ -1056,6 +1058,7 @@ namespace mTimeSync_SP
                      {
                         // Time server error..
                         boLIVE2 = false;
+                        tcpclientTIME.Close();
                         Message = "Failed: " + stTimeServerName + " (" + Convert.ToString(inRetry+1) + ")...";
                         lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
                      }

@@ -161,7 +161,7 @@ namespace mTimeSync_SP
         // user clicked OK button
         private void btnOK_Click(object sender, System.EventArgs e)
         {
-            // Nothing is written unless all three boxes hold text.
+            // Nothing is written unless all three boxes hold text and the port is a number.
             if (txtServer.Text.Length == 0)
             {
                 System.Windows.Forms.MessageBox.Show("Enter server name...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
@@ -172,7 +172,7 @@ namespace mTimeSync_SP
                 System.Windows.Forms.MessageBox.Show("Enter server string...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
             }
-            if (txtServerPort.Text.Length == 0)
+            if (txtServerPort.Text.Length == 0 || !UInt16.TryParse(txtServerPort.Text, out _))
             {
                 System.Windows.Forms.MessageBox.Show("Enter server port...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
@@ -188,9 +188,8 @@ namespace mTimeSync_SP
                 // write server port
                 valueData = Convert.ToString(Convert.ToChar(Convert.ToInt32(txtServerPort.Text)));
                 // The port goes to a REG_DWORD value as a one-character string whose character
-                // code is the number, so port 37 is passed as the single character U+0025. Text
-                // that isn't a number throws FormatException, and a negative value or one above
-                // 65535 makes ToChar throw OverflowException. Neither is caught here.
+                // code is the number, so port 37 is passed as the single character U+0025. The
+                // check above lets only a number from 0 to 65535 through.
                 myRegistry.WriteString(hHandle, "TimeServerPort" + inServer.ToString(), "REG_DWORD", valueData);
 
                 // write server address
@@ -283,7 +282,7 @@ namespace mTimeSync_SP
                 System.Windows.Forms.MessageBox.Show("Enter server string...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
             }
-            if (txtServerPort.Text.Length == 0)
+            if (txtServerPort.Text.Length == 0 || !UInt16.TryParse(txtServerPort.Text, out _))
             {
                 System.Windows.Forms.MessageBox.Show("Enter server port...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
@@ -297,7 +296,6 @@ namespace mTimeSync_SP
             // server details
             serverName = txtServer.Text;
             serverString = txtServerString.Text;
-            // Only empty boxes are rejected above, so non-numeric port text throws here.
             serverPort = Convert.ToInt32(txtServerPort.Text);
             
             // get dial settings
@@ -316,12 +314,13 @@ namespace mTimeSync_SP
             {
                 HttpWebRequest http = (HttpWebRequest)System.Net.WebRequest.Create("http://www.evverix.co.uk");
                 // HttpWebRequest.Timeout is in milliseconds, so this waits at most 10 ms. Any
-                // failure is swallowed and the response is not used, so the test below runs either
-                // way.
+                // failure is swallowed and the response is closed unread, so the test below runs
+                // either way.
                 http.Timeout = 10;
                 try
                 {
                     HttpWebResponse response = (HttpWebResponse)http.GetResponse();
+                    response.Close();
                 }
                 catch
                 {
@@ -342,6 +341,7 @@ namespace mTimeSync_SP
             catch
             {
                 boolConnect = false;
+                tcpClient.Close();
                 System.Windows.Forms.MessageBox.Show("Failed to connect: " + serverName, myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             }
 
@@ -381,6 +381,7 @@ namespace mTimeSync_SP
                 }
                 catch
                 {
+                    tcpClient.Close();
                     System.Windows.Forms.MessageBox.Show("Failed to read NTP stream.", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 }
             }

@@ -275,6 +275,8 @@ namespace mTimeSync_SP
 
     private void btnDelete_Click(object sender, System.EventArgs e)
     {
+      if (myListView.FocusedItem == null)
+        return;
       int inServerNo = myListView.FocusedItem.Index + 1;
 
       // Ask user to confirm first!
@@ -367,6 +369,8 @@ namespace mTimeSync_SP
 
     private void btnEdit_Click(object sender, System.EventArgs e)
     {
+      if (myListView.FocusedItem == null)
+        return;
       int inServerNo = myListView.FocusedItem.Index + 1;
 
       Form fServer = new frmServer(inServerNo);
@@ -375,6 +379,8 @@ namespace mTimeSync_SP
 
     private void btnTest_Click(object sender, System.EventArgs e)
     {
+      if (myListView.FocusedItem == null)
+        return;
       int inServerNo = myListView.FocusedItem.Index + 1;
       string stTimeServer = "";
       int inPort = 0;
@@ -399,6 +405,7 @@ namespace mTimeSync_SP
       try
       {
         HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+        resp.Close();
       }
       catch
       {
@@ -419,6 +426,7 @@ namespace mTimeSync_SP
       catch
       {
         blConnected = false;
+        tcpTime.Close();
 
         MessageBox.Show("Failed to connect: " + stTimeServer,
           myAppName,
@@ -464,6 +472,7 @@ namespace mTimeSync_SP
         }
         catch
         {
+          tcpTime.Close();
           MessageBox.Show("Failed to read NTP stream.",
             myAppName,
             MessageBoxButtons.OK,
@@ -474,6 +483,8 @@ namespace mTimeSync_SP
     }
     private void btnUp_Click(object sender, System.EventArgs e)
     {
+      if (myListView.FocusedItem == null)
+        return;
       // Move the selected server up
       if (myListView.FocusedItem.Index > 0)
       {
@@ -531,6 +542,8 @@ namespace mTimeSync_SP
 
     private void btnDown_Click(object sender, System.EventArgs e)
     {
+      if (myListView.FocusedItem == null)
+        return;
       // Move the selected server down
       if (myListView.FocusedItem.Index + 1 < myListView.Items.Count)
       {

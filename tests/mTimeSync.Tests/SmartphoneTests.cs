@@ -173,6 +173,13 @@ namespace mTimeSync.Tests
                 Assert.Equal(1, device.Number("TimeServers"));
                 Assert.Equal(1, app.Do(() => list.Items.Count));
 
+                // With the list emptied, the item commands find nothing to act on
+                app.Click("btnDelete", servers);
+                Assert.Equal("Delete '127.0.0.1'?", app.Answer("Yes"));
+                Assert.Equal(0, device.Number("TimeServers"));
+                foreach (string name in new[] { "btnDelete_Click", "btnEdit_Click", "btnTest_Click", "btnUp_Click", "btnDown_Click" })
+                    app.Do(() => App.Handler(servers, name)(null, EventArgs.Empty));
+
                 app.Click("mnuMoveDown", servers);
                 Device.WaitFor(() => device.Number("DoNotMoveDown") == 1);
                 app.Click("btnOK", servers);
@@ -195,6 +202,11 @@ namespace mTimeSync.Tests
                 app.Do(() => App.Get<TextBox>(form, "txtServerString").Text = ".......yy-MM-dd HH:mm:ss");
                 app.Click("btnTest", form);
                 Assert.Contains("27-01-02 03:04:05 00 0 0  50.0 UTC(NIST) *'", app.Answer("OK"));
+                app.Do(() => App.Get<TextBox>(form, "txtServerPort").Text = "abc");
+                app.Click("btnTest", form);
+                Assert.Equal("Enter server port...", app.Answer("OK"));
+                app.Click("btnOK", form);
+                Assert.Equal("Enter server port...", app.Answer("OK"));
                 app.Do(() => App.Get<TextBox>(form, "txtServer").Text = "elsewhere");
                 app.Click("btnCancel", form);
                 Device.WaitFor(() => form.IsDisposed);
