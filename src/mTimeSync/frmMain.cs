@@ -1090,6 +1090,9 @@ namespace mTimeSync
 					chkStartSyncing.Checked = true;
 				}
 				
+				// DoNotWake, before SyncEvery and LastSync schedule the wake-up
+				inDoNotWake = myRegistry.ReadDWord(inKey, "DoNotWake");
+
 				// SyncEvery
 				inSyncEvery = myRegistry.ReadDWord(inKey, "SyncEvery");
 				if (inSyncEvery == 0) {
@@ -1101,7 +1104,7 @@ namespace mTimeSync
 				if (stLastSync.Length > 0) {
 					daLastAttemptedSync = Convert.ToDateTime(stLastSync);
 					daNextSync = daLastAttemptedSync.AddMinutes(inSyncEvery);
-					if (myRegistry.ReadDWord(inKey, "DoNotWake") == 0) {
+					if (inDoNotWake==0) {
 						mySetWakeUp(daNextSync);
 					}
 					lblLastSync.Text = "Last Sync: " + stLastSync;
@@ -1125,7 +1128,6 @@ namespace mTimeSync
 				}
 				
 				// DoNotWake
-				inDoNotWake = myRegistry.ReadDWord(inKey, "DoNotWake");
 				if (inDoNotWake == 1) {
 					chkWakeDevice.Checked = false;
 				} else {
