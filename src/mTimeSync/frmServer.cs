@@ -241,7 +241,7 @@ namespace mTimeSync
 					MessageBox.Show("Enter server string...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					e.Cancel = true;
 					return; }
-				if (this.txtServerPort.Text.Length == 0 || !UInt16.TryParse(this.txtServerPort.Text, out _)) { 
+				if (!UInt16.TryParse(this.txtServerPort.Text, out _)) { 
 					MessageBox.Show("Enter server port...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					e.Cancel = true;
 					return; }
@@ -286,7 +286,7 @@ namespace mTimeSync
 				if (this.txtServerString.Text.Length == 0) { 
 					MessageBox.Show("Enter server string...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					return; }
-				if (this.txtServerPort.Text.Length == 0 || !UInt16.TryParse(this.txtServerPort.Text, out _)) { 
+				if (!UInt16.TryParse(this.txtServerPort.Text, out _)) { 
 					MessageBox.Show("Enter server port...", frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					return; }
 				DialogResult res = MessageBox.Show("Save changes?", frmServer.myAppName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);

@@ -172,7 +172,7 @@ namespace mTimeSync_SP
                 System.Windows.Forms.MessageBox.Show("Enter server string...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
             }
-            if (txtServerPort.Text.Length == 0 || !UInt16.TryParse(txtServerPort.Text, out _))
+            if (!UInt16.TryParse(txtServerPort.Text, out _))
             {
                 System.Windows.Forms.MessageBox.Show("Enter server port...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
@@ -282,7 +282,7 @@ namespace mTimeSync_SP
                 System.Windows.Forms.MessageBox.Show("Enter server string...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
             }
-            if (txtServerPort.Text.Length == 0 || !UInt16.TryParse(txtServerPort.Text, out _))
+            if (!UInt16.TryParse(txtServerPort.Text, out _))
             {
                 System.Windows.Forms.MessageBox.Show("Enter server port...", myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                 return;
