@@ -5,10 +5,10 @@ namespace EvveRix.Registry
 
 	public class Registry
 	{
-    public const uint HKEY_CLASSES_ROOT = (uint)0x80000000;
-    public const uint HKEY_CURRENT_USER = (uint)0x80000001;
-    public const uint HKEY_LOCAL_MACHINE = (uint)0x80000002;
-    public const uint HKEY_USERS = (uint)0x80000003;
+    public const uint HKEY_CLASSES_ROOT = 0x80000000;
+    public const uint HKEY_CURRENT_USER = 0x80000001;
+    public const uint HKEY_LOCAL_MACHINE = 0x80000002;
+    public const uint HKEY_USERS = 0x80000003;
 
     // Value Types
     public const uint REG_SZ = 1;
@@ -105,11 +105,11 @@ namespace EvveRix.Registry
     {
       // Reads string value from registry
       int inLenB = 256;
-      uint lngTemp = 1;
+      uint lngType = Registry.REG_SZ;
 
       char[] chrData = new char[inLenB];
 
-      Registry.RegQueryValueEx(hKey, stValue,0,ref lngTemp,chrData,ref inLenB);
+      Registry.RegQueryValueEx(hKey, stValue,0,ref lngType,chrData,ref inLenB);
 
       // Convert back to a string!
       string stResult = "";
@@ -139,23 +139,23 @@ namespace EvveRix.Registry
       switch (stType)
       {
         case "REG_SZ":
-          lngType = 1;
+          lngType = Registry.REG_SZ;
           break;
 
         case "REG_EXPAND_SZ":
-          lngType = 2;
+          lngType = Registry.REG_EXPAND_SZ;
           break;
 
         case "REG_BINARY":
-          lngType = 3;
+          lngType = Registry.REG_BINARY;
           break;
 
         case "REG_DWORD":
-          lngType = 4;
+          lngType = Registry.REG_DWORD;
           break;
 
         case "REG_MULTI_SZ":
-          lngType = 7;
+          lngType = Registry.REG_MULTI_SZ;
           break;
       }
 
@@ -167,7 +167,7 @@ namespace EvveRix.Registry
     public int ReadDWord(uint hKey, string stValue)
     {
       int inLenB = 4;
-      uint lngType = 4;           // REG_DWORD
+      uint lngType = Registry.REG_DWORD;
 
       char[] chrData = new char[inLenB];
 
