@@ -879,7 +879,7 @@ namespace mTimeSync
 					if (inTimeServers > 0) {
 						for (int inVar = 1; inVar <= inTimeServers; inVar++) {
 							string stServer = myRegistry.ReadString(inHKCR, "TimeServer" + Convert.ToString(inVar));
-							int inPort = (int) myRegistry.ReadDWord(inHKCR, "TimeServerPort" + Convert.ToString(inVar));
+							int inPort = myRegistry.ReadDWord(inHKCR, "TimeServerPort" + Convert.ToString(inVar));
 							myListBox.Items.Add(stServer + " (" + inPort.ToString() + ")");
 						}
 					}
@@ -1067,7 +1067,7 @@ namespace mTimeSync
 				swLogFile.WriteLine(DateTime.Now.ToString() + @": Icon added");
 			}
 			
-			stAppPath = Assembly.GetExecutingAssembly().Location.ToString();
+			stAppPath = Assembly.GetExecutingAssembly().Location;
 
 			// Retrieve registry values
 			if (boLogging)
@@ -1197,7 +1197,7 @@ namespace mTimeSync
 				if (inTimeServers > 0) {
 					for (int inVar = 1; inVar <= inTimeServers; inVar++) {
 						string stServer = myRegistry.ReadString(inKey, "TimeServer" + Convert.ToString(inVar));
-						int inPort = (int) myRegistry.ReadDWord(inKey, "TimeServerPort" + Convert.ToString(inVar));
+						int inPort = myRegistry.ReadDWord(inKey, "TimeServerPort" + Convert.ToString(inVar));
 						myListBox.Items.Add(stServer + " (" + inPort.ToString() + ")");
 					}
 				}
@@ -1302,10 +1302,10 @@ namespace mTimeSync
 
 		private void mySoundFail()
 		{
-			string stWFlocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sync_fail.wav");
-			EvveRix.Sound.Sound s = new EvveRix.Sound.Sound(stWFlocation);
+			string stWFLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sync_fail.wav");
+			EvveRix.Sound.Sound s = new EvveRix.Sound.Sound(stWFLocation);
 			s.Play();
-			stWFlocation = null;
+			stWFLocation = null;
 			s = null;
 		}
 
@@ -1355,7 +1355,7 @@ namespace mTimeSync
 					for (int i = 1; i <= inTimeServers; i++)
 					{
 						string temp = myRegistry.ReadString(myRegKey, "TimeServer" + i.ToString());
-						int p = (int)myRegistry.ReadDWord(myRegKey, "TimeServerPort" + i.ToString());
+						int p = myRegistry.ReadDWord(myRegKey, "TimeServerPort" + i.ToString());
 						myListBox.Items.Add(temp + " (" + p.ToString() + ")");
 					}
 				}
@@ -1375,8 +1375,8 @@ namespace mTimeSync
 			
 			TcpClient tcpCli = new TcpClient();
 			Byte[] readbuff = new Byte[64];
-			bool connected = false;
-			bool boTimeServer = false;
+			bool boConnected = false;
+			bool boTimeRead = false;
 			bool boSyncDone = false;
 			string stString = "";
 			int i = 0;
@@ -1389,8 +1389,8 @@ namespace mTimeSync
 			while (i <= inTimeServers) {
 				inRetry = 0;
 				while (inRetry <= inRetries) {
-					connected = false;
-					boTimeServer = false;
+					boConnected = false;
+					boTimeRead = false;
 					stString = "";
 					
 					UInt32 myKey = 0;
@@ -1431,9 +1431,9 @@ namespace mTimeSync
 							}
 							tcpCli = new TcpClient();
 							tcpCli.Connect(stServer, inPort);
-							connected = true;
+							boConnected = true;
 						} catch {
-							connected = false;
+							boConnected = false;
 							tcpCli.Close();
 							Message = "Failed: " + stServer + " (" + Convert.ToString(inRetry + 1) + ")...";
 							lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
@@ -1448,7 +1448,7 @@ namespace mTimeSync
 					}
 					
 					if (!boStopSync) {
-						if (connected) {
+						if (boConnected) {
 							try {
 								Message = "Connecting: " + stServer + " (" + Convert.ToString(inRetry + 1) + ")";
 								lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
@@ -1458,9 +1458,9 @@ namespace mTimeSync
 								ns.Read(readbuff, 0, Convert.ToInt16(64));
 								stString = System.Text.Encoding.ASCII.GetString(readbuff, 0, 64);
 								tcpCli.Close();
-								boTimeServer = true;
+								boTimeRead = true;
 							} catch {
-								boTimeServer = false;
+								boTimeRead = false;
 								tcpCli.Close();
 								Message = "Failed: " + stServer + " (" + Convert.ToString(inRetry + 1) + ")...";
 								lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
@@ -1477,7 +1477,7 @@ namespace mTimeSync
 					
 					if (!boStopSync) {
 					
-						if(boTimeServer) {
+						if(boTimeRead) {
 							try {
 								string NTPString = "";
 								string digits = "";
@@ -1516,7 +1516,7 @@ namespace mTimeSync
 								} else {
 									SetSystemTime(ref st);
 								}
-								Message = @"Last Sync: " + Convert.ToString(System.DateTime.Now.ToShortDateString()) + " " + Convert.ToString(System.DateTime.Now.ToShortTimeString());
+								Message = @"Last Sync: " + System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToShortTimeString();
 								lblLastSync.Invoke(new EventHandler(myLastSyncUpdate));
 								Message = "100";
 								myProgressBar.Invoke(new EventHandler(myProgressBarUpdate));
@@ -1796,7 +1796,7 @@ namespace mTimeSync
 					{
 						myRegistry.WriteString(myRegKey, "TimeServer" + i.ToString(), "REG_SZ", myRegistry.ReadString(myRegKey, "TimeServer" + Convert.ToString(i + 1)));
 						myRegistry.WriteString(myRegKey, "TimeServerString" + i.ToString(), "REG_SZ", myRegistry.ReadString(myRegKey, "TimeServerString" + Convert.ToString(i + 1)));
-						myRegistry.WriteString(myRegKey, "TimeServerPort" + i.ToString(), "REG_DWORD", Convert.ToString(Convert.ToChar(Convert.ToUInt32(myRegistry.ReadDWord(myRegKey, "TimeServerPort" + Convert.ToString(i + 1))))));
+						myRegistry.WriteString(myRegKey, "TimeServerPort" + i.ToString(), "REG_DWORD", Convert.ToString(Convert.ToChar(myRegistry.ReadDWord(myRegKey, "TimeServerPort" + Convert.ToString(i + 1)))));
 						myRegistry.WriteString(myRegKey, "TimeServer" + Convert.ToString(i + 1), "REG_SZ", "");
 						myRegistry.WriteString(myRegKey, "TimeServerString" + Convert.ToString(i + 1), "REG_SZ", "");
 						myRegistry.WriteString(myRegKey, "TimeServerPort" + Convert.ToString(i + 1), "REG_DWORD", "");
@@ -1805,7 +1805,7 @@ namespace mTimeSync
 				inTimeServers = inTimeServers - 1;
 				if (myRegKey != 0)
 				{
-					string temp = Convert.ToString(Convert.ToChar(Convert.ToInt32(inTimeServers)));
+					string temp = Convert.ToString(Convert.ToChar(inTimeServers));
 					myRegistry.WriteString(myRegKey, "TimeServers","REG_DWORD", temp);
 				}
 				
@@ -1813,7 +1813,7 @@ namespace mTimeSync
 				if (inTimeServers > 0) {
 					for (int i = 1; i <= inTimeServers; i++) {
 						string temp = myRegistry.ReadString(myRegKey, "TimeServer" + i.ToString());
-						int p = (int) myRegistry.ReadDWord(myRegKey, "TimeServerPort" + i.ToString());
+						int p = myRegistry.ReadDWord(myRegKey, "TimeServerPort" + i.ToString());
 						myListBox.Items.Add(temp + " (" + p.ToString() + ")");
 					}
 				}
@@ -1836,14 +1836,13 @@ namespace mTimeSync
 
 			int selectedindex = myListBox.SelectedIndex + 1;
 			string stServer = "";
-			int privInPort = 0;
+			int inPort = 0;
 						
 			UInt32 myKey = myRegistry.OpenKey("HKLM", stAppKey);
 			if (myKey != 0)
 			{
 				stServer = myRegistry.ReadString(myKey, "TimeServer" + Convert.ToString(selectedindex));
-				string stTimeString = myRegistry.ReadString(myKey, "TimeServerString" + Convert.ToString(selectedindex));
-				privInPort = (int) myRegistry.ReadDWord(myKey, "TimeServerPort" + Convert.ToString(selectedindex));
+				inPort = myRegistry.ReadDWord(myKey, "TimeServerPort" + Convert.ToString(selectedindex));
 			}
 			myRegistry.CloseKey(myKey);
 
@@ -1860,20 +1859,20 @@ namespace mTimeSync
 
 			TcpClient tcpCli = new TcpClient();
 			Byte[] readbuff = new Byte[64];
-			bool boTimeServer = false;
+			bool boConnected = false;
 			string stString = "";
 			string NTPString;
 
 			try {
-				tcpCli.Connect(stServer, privInPort);
-				boTimeServer = true;
+				tcpCli.Connect(stServer, inPort);
+				boConnected = true;
 			} catch {
-				boTimeServer = false;
+				boConnected = false;
 				tcpCli.Close();
 				MessageBox.Show("Failed to connect: " + stServer, myAppName, MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			}
             
-			if(boTimeServer) {
+			if(boConnected) {
 				try {
 					NetworkStream ns = tcpCli.GetStream();
 					ns.Read(readbuff, 0, Convert.ToInt16(64));
@@ -1910,12 +1909,12 @@ namespace mTimeSync
 					i = myListBox.SelectedIndex + 1;
 					string stServer = myRegistry.ReadString(myKey, "TimeServer" + i.ToString());
 					string stTimeString = myRegistry.ReadString(myKey, "TimeServerString" + i.ToString());
-					int inPort = (int) myRegistry.ReadDWord(myKey, "TimeServerPort" + i.ToString());
+					int inPort = myRegistry.ReadDWord(myKey, "TimeServerPort" + i.ToString());
 					
 					iOld = myListBox.SelectedIndex;
 					string stServerOld = myRegistry.ReadString(myKey, "TimeServer" + iOld.ToString());
 					string stTimeStringOld = myRegistry.ReadString(myKey, "TimeServerString" + iOld.ToString());
-					int inPortOld = (int) myRegistry.ReadDWord(myKey, "TimeServerPort" + iOld.ToString());
+					int inPortOld = myRegistry.ReadDWord(myKey, "TimeServerPort" + iOld.ToString());
 					
 					myRegistry.WriteString(myKey, "TimeServerPort" + iOld.ToString(), "REG_DWORD", Convert.ToString(Convert.ToChar(inPort)));
 					myRegistry.WriteString(myKey, "TimeServer" + iOld.ToString(), "REG_SZ", stServer);
@@ -1943,12 +1942,12 @@ namespace mTimeSync
 					i = myListBox.SelectedIndex + 1;
 					string stServer = myRegistry.ReadString(myKey, "TimeServer" + i.ToString());
 					string stTimeString = myRegistry.ReadString(myKey, "TimeServerString" + i.ToString());
-					int inPort = (int) myRegistry.ReadDWord(myKey, "TimeServerPort" + i.ToString());
+					int inPort = myRegistry.ReadDWord(myKey, "TimeServerPort" + i.ToString());
 					
 					iOld = myListBox.SelectedIndex + 2;
 					string stServerOld = myRegistry.ReadString(myKey, "TimeServer" + iOld.ToString());
 					string stTimeStringOld = myRegistry.ReadString(myKey, "TimeServerString" + iOld.ToString());
-					int inPortOld = (int) myRegistry.ReadDWord(myKey, "TimeServerPort" + iOld.ToString());
+					int inPortOld = myRegistry.ReadDWord(myKey, "TimeServerPort" + iOld.ToString());
 					
 					myRegistry.WriteString(myKey, "TimeServerPort" + iOld.ToString(), "REG_DWORD", Convert.ToString(Convert.ToChar(inPort)));
 					myRegistry.WriteString(myKey, "TimeServer" + iOld.ToString(), "REG_SZ", stServer);

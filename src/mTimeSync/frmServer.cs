@@ -355,7 +355,6 @@ namespace mTimeSync
 		{
 			Cursor.Current = Cursors.WaitCursor;
 			string stServerName = this.txtServer.Text;
-			string stServerString = this.txtServerString.Text;
 			string stServerPort = this.txtServerPort.Text;
 			int inNoDial = 0;
 
@@ -385,7 +384,7 @@ namespace mTimeSync
 			// Create a buffer for storing received bytes
 			//
 			Byte[] recvBuffer = new Byte[64];
-			bool iRead = false;				// true once connected
+			bool boConnected = false;
 			//
 			// Create a string for building up text received
 			//
@@ -396,13 +395,13 @@ namespace mTimeSync
 				// Connect to the server on the given port
 				//
 				soTCPClient.Connect(stServerName, System.Convert.ToInt32(stServerPort));
-				iRead = true; }
+				boConnected = true; }
 			catch {
-				iRead = false;
+				boConnected = false;
 				soTCPClient.Close();
 				MessageBox.Show("Failed to connect: " + stServerName, frmServer.myAppName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1); } 
 
-			if (iRead == true) {
+			if (boConnected == true) {
 			//
 			// Now read chars from the server
 			//
