@@ -536,7 +536,7 @@ namespace mTimeSync_SP
          lblNextSync.Text = "Next Sync: " + daNextSync.ToShortDateString() + " " + daNextSync.ToShortTimeString();
 
          // Application Startup/Install Info
-         stAppPath = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
+         stAppPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
          // User selected mimine on startup
          if (boMinimise)
@@ -837,7 +837,7 @@ namespace mTimeSync_SP
       public static bool CreateProcess(string ExeName, string CmdLine, ProcessInfo pi) 
       {
 
-         int iInfinte = -1;
+         int inInfinite = -1;
          if ( pi == null )
             pi = new ProcessInfo();
 
@@ -855,7 +855,7 @@ namespace mTimeSync_SP
             pi                      // process information
             );
 
-         WaitForSingleObject(pi.hProcess,iInfinte);
+         WaitForSingleObject(pi.hProcess,inInfinite);
          return true;
       }
       
@@ -934,48 +934,48 @@ namespace mTimeSync_SP
          byte[] byteInData = new byte[64];
 
          // Define some switches
-         bool boLIVE1 = false;
-         bool boLIVE2 = false;
-         bool boLIVE3 = false;
+         bool boConnected = false;
+         bool boTimeRead = false;
+         bool boSyncDone = false;
      
          // Other Vars
          string stTIME = "";
-         int inString=0;
+         int inServer=0;
 
          string stTimeServerName = "";
          string stTimeServerString = "";
          int inTimeServerPort = 0;
-         int inTimeServerID = 0;
+         int inMoved = 0;
          
-         inString = 1;                               // start at server one
+         inServer = 1;                               // start at server one
 
          // What TimeServer shall we sync with?
-         for (; inString <= inTimeServers; inString++)
+         for (; inServer <= inTimeServers; inServer++)
          {
             inRetry = 0;
 
             // For each time server... we'll retry a few time if we fail
             while (inRetry <= inRetries)
             {
-               boLIVE1 = false;
-               boLIVE2 = false;
+               boConnected = false;
+               boTimeRead = false;
                stTIME = "";
                uint hKey=0;
                
                hKey = myRegistry.OpenKey("HKLM",stAppKey);      // get time server data
                if (hKey != 0)
                {
-                  stTimeServerName = myRegistry.ReadString(hKey,"TimeServer" + System.Convert.ToString(inString - inTimeServerID));
+                  stTimeServerName = myRegistry.ReadString(hKey,"TimeServer" + System.Convert.ToString(inServer - inMoved));
                   if ( stTimeServerName == "" )
                   {
                      stTimeServerName = "time.nist.gov";
                   }
-                  stTimeServerString = myRegistry.ReadString(hKey,"TimeServerString" + System.Convert.ToString(inString - inTimeServerID));
+                  stTimeServerString = myRegistry.ReadString(hKey,"TimeServerString" + System.Convert.ToString(inServer - inMoved));
                   if ( stTimeServerString == "" )
                   {
                      stTimeServerString = ".......yy-MM-dd HH:mm:ss";
                   }
-                  inTimeServerPort = myRegistry.ReadDWord(hKey,"TimeServerPort" + System.Convert.ToString(inString - inTimeServerID));
+                  inTimeServerPort = myRegistry.ReadDWord(hKey,"TimeServerPort" + System.Convert.ToString(inServer - inMoved));
                   if ( inTimeServerPort == 0 )
                   {
                      inTimeServerPort = 13;
@@ -1014,12 +1014,12 @@ namespace mTimeSync_SP
                      // Connect to host
                      tcpclientTIME = new TcpClient();
                      tcpclientTIME.Connect(stTimeServerName, inTimeServerPort);
-                     boLIVE1 = true;
+                     boConnected = true;
                   }
                   catch
                   {
                      // Time server error..
-                     boLIVE1 = false;
+                     boConnected = false;
                      tcpclientTIME.Close();
                      Message = "Failed: " + stTimeServerName + " (" + Convert.ToString(inRetry+1) + ")...";
                      lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
@@ -1039,7 +1039,7 @@ namespace mTimeSync_SP
                // Did the connection open?
                if ( boStopSync == false )
                {
-                  if (boLIVE1)
+                  if (boConnected)
                   {
                      // Sync away...
                      try
@@ -1052,12 +1052,12 @@ namespace mTimeSync_SP
                         stream.Read(byteInData, 0, Convert.ToInt16(64));
                         stTIME = System.Text.Encoding.ASCII.GetString(byteInData, 0, 64);
                         tcpclientTIME.Close();
-                        boLIVE2 = true;
+                        boTimeRead = true;
                      }
                      catch
                      {
                         // Time server error..
-                        boLIVE2 = false;
+                        boTimeRead = false;
                         tcpclientTIME.Close();
                         Message = "Failed: " + stTimeServerName + " (" + Convert.ToString(inRetry+1) + ")...";
                         lblNextSync.Invoke(new EventHandler(myNextSyncUpdate));
@@ -1077,7 +1077,7 @@ namespace mTimeSync_SP
 
                if ( boStopSync == false )
                {
-                  if (boLIVE2)
+                  if (boTimeRead)
                   {
                      try
                      {
@@ -1118,7 +1118,7 @@ namespace mTimeSync_SP
 
                         // force system time to DateTime
                         SetSystemTime(ref systemTime);
-                        Message = "Last Sync: " + Convert.ToString(DateTime.Now.ToShortDateString()) + " " + Convert.ToString(DateTime.Now.ToShortTimeString());
+                        Message = "Last Sync: " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
                         lblLastSync.Invoke(new EventHandler(myLastSyncUpdate));
                         Message = "100";
                         myProgressBar.Invoke(new EventHandler(myProgressBarUpdate));
@@ -1131,8 +1131,8 @@ namespace mTimeSync_SP
                            mySetWakeUp(daNextSync);
                         }
                         inRetry = inRetries;
-                        inString = inTimeServers;
-                        boLIVE3 = true;
+                        inServer = inTimeServers;
+                        boSyncDone = true;
                      }
                      catch
                      {
@@ -1160,15 +1160,15 @@ namespace mTimeSync_SP
             }
 
             // A server that failed every retry goes to the end of the list; the next one takes its place
-            if ( boLIVE3 == false && inDoNotMoveDown == 0 && boStopSync == false )
+            if ( boSyncDone == false && inDoNotMoveDown == 0 && boStopSync == false )
             {
-               myMoveServerToEnd(inString - inTimeServerID);
-               inTimeServerID++;
+               myMoveServerToEnd(inServer - inMoved);
+               inMoved++;
             }
          }
 
          // Tidy up what we haven't closed yet
-         if (boLIVE3)
+         if (boSyncDone)
          {
             Message = "Synchronized";
             lblSync.Invoke(new EventHandler(mySyncUpdate));
@@ -1269,8 +1269,8 @@ namespace mTimeSync_SP
          boThreadRunning = true;
          boStopSync = false;
          myDisableControls();
-         Thread NTP = new Thread(new ThreadStart(myTimeSync));
-         NTP.Start();
+         Thread myThread = new Thread(new ThreadStart(myTimeSync));
+         myThread.Start();
       }
 
       private void myEnableMinimize()

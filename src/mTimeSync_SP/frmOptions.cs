@@ -362,11 +362,11 @@ namespace mTimeSync_SP
 				{
 					// Each DWORD value is passed as a one-character string whose character code is
 					// the number. Here that is code 0 or 1, not the digit "0" or "1".
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData = Convert.ToString(Convert.ToChar(0));
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData =Convert.ToString(Convert.ToChar(1));
 				}
 
                 myRegistry.WriteString(inKey, "NoAutoSync", "REG_DWORD", tmpData);
@@ -390,58 +390,58 @@ namespace mTimeSync_SP
 
 				if (cmbDialIfNotConnected.Text == "Yes")
 				{
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData = Convert.ToString(Convert.ToChar(0));
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData =Convert.ToString(Convert.ToChar(1));
 				}
 
 				myRegistry.WriteString(inKey,"NoDial","REG_DWORD",tmpData);
 
 				if (cmbWakeDevice.Text == "Yes")
 				{
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData = Convert.ToString(Convert.ToChar(0));
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData =Convert.ToString(Convert.ToChar(1));
 				}
 
 				myRegistry.WriteString(inKey,"DoNotWake","REG_DWORD",tmpData);
 
 				if (cmbDisableAudio.Text == "Yes")
 				{
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData = Convert.ToString(Convert.ToChar(1));
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData =Convert.ToString(Convert.ToChar(0));
 				}
 
 				myRegistry.WriteString(inKey,"DisableAudio","REG_DWORD",tmpData);
 
 				if (cmbAllowClose.Text == "Yes")
 				{
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData = Convert.ToString(Convert.ToChar(1));
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData =Convert.ToString(Convert.ToChar(0));
 				}
 
 				myRegistry.WriteString(inKey,"AllowClose","REG_DWORD",tmpData);
 
 				if (cmbMinimize.Text == "Yes")
 				{
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData = Convert.ToString(Convert.ToChar(0));
 					// The startup shortcut is rewritten together with the stored flag so the two
 					// stay in step.
 					myEnableMinimize();
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData =Convert.ToString(Convert.ToChar(1));
 					myDisableMinimize();
 				}
 
@@ -449,11 +449,11 @@ namespace mTimeSync_SP
 
 				if (cmbMoveDown.Text == "Yes")
 				{
-					tmpData = Convert.ToString(Convert.ToChar(Convert.ToInt32("0")));
+					tmpData = Convert.ToString(Convert.ToChar(0));
 				}
 				else
 				{
-					tmpData =Convert.ToString(Convert.ToChar(Convert.ToInt32("1")));
+					tmpData =Convert.ToString(Convert.ToChar(1));
 				}
 
 				myRegistry.WriteString(inKey,"DoNotMoveDown","REG_DWORD",tmpData);
@@ -476,11 +476,11 @@ namespace mTimeSync_SP
 					// Substring(2) assumes a two-character length prefix on the shortcut line. The
 					// new prefix counts every character after the first one kept, so a
 					// 20-character remainder gets "19".
-					string sSpace = myData.Substring(2) + " m";
-					sSpace =Convert.ToString(sSpace.Length-1)+sSpace;
+					string sLink = myData.Substring(2) + " m";
+					sLink =Convert.ToString(sLink.Length-1)+sLink;
 					File.Delete(sTmp);
 					StreamWriter swTmp = new StreamWriter(sTmp,false);
-					swTmp.Write(sSpace);
+					swTmp.Write(sLink);
 					swTmp.Close();
 				}
 			}
@@ -503,11 +503,11 @@ namespace mTimeSync_SP
 				// rebuilt, with the prefix recounted.
 				if (myData.EndsWith("m"))
 				{
-					string sSpace = myData.Substring(2, myData.Length - 4);
-					sSpace =Convert.ToString(sSpace.Length-1)+sSpace;
+					string sLink = myData.Substring(2, myData.Length - 4);
+					sLink =Convert.ToString(sLink.Length-1)+sLink;
 					File.Delete(sTmp);
 					StreamWriter swTmp = new StreamWriter(sTmp,false);
-					swTmp.Write(sSpace);
+					swTmp.Write(sLink);
 					swTmp.Close();
 				}
 			}

@@ -290,12 +290,10 @@ namespace mTimeSync_SP
   
             // variables            
             string serverName;
-            string serverString;
             int serverPort;
 
             // server details
             serverName = txtServer.Text;
-            serverString = txtServerString.Text;
             serverPort = Convert.ToInt32(txtServerPort.Text);
             
             // get dial settings
@@ -330,30 +328,30 @@ namespace mTimeSync_SP
             // connect to server
             TcpClient tcpClient = new TcpClient();
             Byte[] data = new Byte[64];
-            bool boolConnect = false;
+            bool boConnected = false;
             string responseData = "";
 
             try
             {
                 tcpClient.Connect(serverName, serverPort);
-                boolConnect = true;
+                boConnected = true;
             }
             catch
             {
-                boolConnect = false;
+                boConnected = false;
                 tcpClient.Close();
                 System.Windows.Forms.MessageBox.Show("Failed to connect: " + serverName, myAppName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             }
 
             // wait for stream
-            if (boolConnect == true)
+            if (boConnected == true)
             {
                 try
                 {
                     NetworkStream nsData = tcpClient.GetStream();
                 	// This is a single Read, so a reply split over several packets shows only its
                 	// first part.
-                	nsData.Read(data, 0, (int)Convert.ToInt16(64));
+                	nsData.Read(data, 0, Convert.ToInt16(64));
                     // All 64 bytes are decoded, even if Read returned fewer. The unfilled bytes
                     // are zero, become spaces above, and are then trimmed off.
                     responseData = System.Text.Encoding.ASCII.GetString(data, 0, 64);

@@ -249,8 +249,8 @@ namespace mTimeSync_SP
         hKey = myRegistry.OpenKey("HKLM", frmServers.stAppKey);
         if (hKey != 0)
         {
-          string stValue2 = Convert.ToString(Convert.ToChar(inDoNotMoveDown));
-          myRegistry.WriteString(hKey, "DoNotMoveDown", "REG_DWORD", stValue2);
+          stValue = Convert.ToString(Convert.ToChar(inDoNotMoveDown));
+          myRegistry.WriteString(hKey, "DoNotMoveDown", "REG_DWORD", stValue);
         }
         myRegistry.CloseKey(hKey);
       }
@@ -317,7 +317,7 @@ namespace mTimeSync_SP
             myRegistry.WriteString(hKey,
               "TimeServerPort" + i.ToString(),
               "REG_DWORD",
-              Convert.ToString(Convert.ToChar(Convert.ToUInt32(myRegistry.ReadDWord(hKey,"TimeServerPort" + Convert.ToString(i + 1)))))
+              Convert.ToString(Convert.ToChar(myRegistry.ReadDWord(hKey,"TimeServerPort" + Convert.ToString(i + 1))))
               );
 
             // After moving previous version, delete old version
@@ -343,7 +343,7 @@ namespace mTimeSync_SP
         inTimeServers--;
         if (hKey != 0)
         {
-          string stValue = Convert.ToString(Convert.ToChar(Convert.ToInt32(inTimeServers)));
+          string stValue = Convert.ToString(Convert.ToChar(inTimeServers));
           myRegistry.WriteString(hKey, "TimeServers", "REG_DWORD", stValue);
         }
 
@@ -390,7 +390,6 @@ namespace mTimeSync_SP
       {
         inNoDial = myRegistry.ReadDWord(hKey, "NoDial");
         stTimeServer = myRegistry.ReadString(hKey,"TimeServer" + Convert.ToString(inServerNo));
-        string stTimeServerString = myRegistry.ReadString(hKey,"TimeServerString" + Convert.ToString(inServerNo));
         inPort = myRegistry.ReadDWord(hKey,"TimeServerPort" + Convert.ToString(inServerNo));
       }
 
@@ -414,18 +413,18 @@ namespace mTimeSync_SP
 
       TcpClient tcpTime = new TcpClient();
       Byte[] inBuffer = new Byte[64];
-      bool blConnected = false;
+      bool boConnected = false;
 
       string stReturnString = "";
 
       try
       {
         tcpTime.Connect(stTimeServer, inPort);
-        blConnected = true;
+        boConnected = true;
       }
       catch
       {
-        blConnected = false;
+        boConnected = false;
         tcpTime.Close();
 
         MessageBox.Show("Failed to connect: " + stTimeServer,
@@ -435,7 +434,7 @@ namespace mTimeSync_SP
           MessageBoxDefaultButton.Button1);
       }
 
-      if(blConnected == true)
+      if(boConnected == true)
       {
         // Read value
         try
@@ -498,26 +497,26 @@ namespace mTimeSync_SP
 
           // inServerNo1
           string stTimeServer1 = myRegistry.ReadString(hKey,"TimeServer" + inServerNo1.ToString());
-          string stTimeServerFTP1 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo1.ToString());
+          string stTimeServerString1 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo1.ToString());
           int inTimeServerPort1 = myRegistry.ReadDWord(hKey,"TimeServerPort" + inServerNo1.ToString());
 
           // inServerNo2
           inServerNo2 = myListView.FocusedItem.Index;
 
           string stTimeServer2 = myRegistry.ReadString(hKey,"TimeServer" + inServerNo2.ToString());
-          string stTimeServerFTP2 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo2.ToString());
+          string stTimeServerString2 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo2.ToString());
           int inTimeServerPort2 = myRegistry.ReadDWord(hKey,"TimeServerPort" + inServerNo2.ToString());
 
           // Write out records!
           // inServerNo1
           myRegistry.WriteString(hKey,"TimeServerPort" + inServerNo2.ToString(),"REG_DWORD",Convert.ToString(Convert.ToChar(inTimeServerPort1)));
           myRegistry.WriteString(hKey,"TimeServer" + inServerNo2.ToString(),"REG_SZ",stTimeServer1);
-          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo2.ToString(),"REG_SZ",stTimeServerFTP1);
+          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo2.ToString(),"REG_SZ",stTimeServerString1);
 
           // inServerNo2
           myRegistry.WriteString(hKey,"TimeServerPort" + inServerNo1.ToString(),"REG_DWORD",Convert.ToString(Convert.ToChar(inTimeServerPort2)));
           myRegistry.WriteString(hKey,"TimeServer" + inServerNo1.ToString(),"REG_SZ",stTimeServer2);
-          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo1.ToString(),"REG_SZ",stTimeServerFTP2);
+          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo1.ToString(),"REG_SZ",stTimeServerString2);
 
           inTimeServers = myRegistry.ReadDWord(hKey,"TimeServers");
           // Update List View
@@ -557,26 +556,26 @@ namespace mTimeSync_SP
 
           // inServerNo1
           string stTimeServer1 = myRegistry.ReadString(hKey,"TimeServer" + inServerNo1.ToString());
-          string stTimeServerFTP1 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo1.ToString());
+          string stTimeServerString1 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo1.ToString());
           int inTimeServerPort1 = myRegistry.ReadDWord(hKey,"TimeServerPort" + inServerNo1.ToString());
 
           // inServerNo2
           inServerNo2 = myListView.FocusedItem.Index + 2;
 
           string stTimeServer2 = myRegistry.ReadString(hKey,"TimeServer" + inServerNo2.ToString());
-          string stTimeServerFTP2 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo2.ToString());
+          string stTimeServerString2 = myRegistry.ReadString(hKey,"TimeServerString" + inServerNo2.ToString());
           int inTimeServerPort2 = myRegistry.ReadDWord(hKey,"TimeServerPort" + inServerNo2.ToString());
 
           // Write out records!
           // inServerNo1
           myRegistry.WriteString(hKey,"TimeServerPort" + inServerNo2.ToString(),"REG_DWORD",Convert.ToString(Convert.ToChar(inTimeServerPort1)));
           myRegistry.WriteString(hKey,"TimeServer" + inServerNo2.ToString(),"REG_SZ",stTimeServer1);
-          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo2.ToString(),"REG_SZ",stTimeServerFTP1);
+          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo2.ToString(),"REG_SZ",stTimeServerString1);
 
           // inServerNo2
           myRegistry.WriteString(hKey,"TimeServerPort" + inServerNo1.ToString(),"REG_DWORD",Convert.ToString(Convert.ToChar(inTimeServerPort2)));
           myRegistry.WriteString(hKey,"TimeServer" + inServerNo1.ToString(),"REG_SZ",stTimeServer2);
-          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo1.ToString(),"REG_SZ",stTimeServerFTP2);
+          myRegistry.WriteString(hKey,"TimeServerString" + inServerNo1.ToString(),"REG_SZ",stTimeServerString2);
 
           inTimeServers = myRegistry.ReadDWord(hKey,"TimeServers");
           // Update List View
