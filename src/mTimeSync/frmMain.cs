@@ -842,7 +842,7 @@ namespace mTimeSync
 			syst.wDay = Convert.ToUInt16(da.Day);
 			syst.wHour = Convert.ToUInt16(da.Hour);
 			syst.wMinute = Convert.ToUInt16(da.Minute);
-			syst.wSecond = Convert.ToUInt16(0);
+			syst.wSecond = 0;
 			syst.wMilliseconds = 0;
 			
 			CeRunAppAtTime(stAppPath, ref syst);
@@ -1455,7 +1455,7 @@ namespace mTimeSync
 								Message = "50";
 								myProgressBar.Invoke(new EventHandler(myProgressBarUpdate));
 								NetworkStream ns = tcpCli.GetStream();
-								ns.Read(readbuff, 0, Convert.ToInt16(64));
+								ns.Read(readbuff, 0, 64);
 								stString = System.Text.Encoding.ASCII.GetString(readbuff, 0, 64);
 								tcpCli.Close();
 								boTimeRead = true;
@@ -1875,7 +1875,7 @@ namespace mTimeSync
 			if(boConnected) {
 				try {
 					NetworkStream ns = tcpCli.GetStream();
-					ns.Read(readbuff, 0, Convert.ToInt16(64));
+					ns.Read(readbuff, 0, 64);
 					stString = System.Text.Encoding.ASCII.GetString(readbuff, 0, 64);
 					tcpCli.Close();
 

@@ -409,7 +409,7 @@ namespace mTimeSync
 						System.Net.Sockets.NetworkStream myReadStream = soTCPClient.GetStream();
 						// A single read of at most 64 bytes, so a longer reply is cut off. Bytes
 						// the server did not send keep their zero value.
-						myReadStream.Read(recvBuffer, 0, System.Convert.ToInt16(64) );
+						myReadStream.Read(recvBuffer, 0, 64 );
 
 			//
 			// Convert the received bytes to an ASCII string

@@ -577,7 +577,7 @@ namespace mTimeSync_SP
          systemTime.wDay = Convert.ToUInt16(daWakeUp.Day);
          systemTime.wHour = Convert.ToUInt16(daWakeUp.Hour);
          systemTime.wMinute = Convert.ToUInt16(daWakeUp.Minute);
-         systemTime.wSecond = Convert.ToUInt16(0);
+         systemTime.wSecond = 0;
          systemTime.wMilliseconds = 0;
          CeRunAppAtTime(stAppPath, ref systemTime);
       }
@@ -1049,7 +1049,7 @@ namespace mTimeSync_SP
                         Message = "50";
                         myProgressBar.Invoke(new EventHandler(myProgressBarUpdate));
                         NetworkStream stream = tcpclientTIME.GetStream();
-                        stream.Read(byteInData, 0, Convert.ToInt16(64));
+                        stream.Read(byteInData, 0, 64);
                         stTIME = System.Text.Encoding.ASCII.GetString(byteInData, 0, 64);
                         tcpclientTIME.Close();
                         boTimeRead = true;

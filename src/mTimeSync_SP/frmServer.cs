@@ -351,7 +351,7 @@ namespace mTimeSync_SP
                     NetworkStream nsData = tcpClient.GetStream();
                 	// This is a single Read, so a reply split over several packets shows only its
                 	// first part.
-                	nsData.Read(data, 0, Convert.ToInt16(64));
+                	nsData.Read(data, 0, 64);
                     // All 64 bytes are decoded, even if Read returned fewer. The unfilled bytes
                     // are zero, become spaces above, and are then trimmed off.
                     responseData = System.Text.Encoding.ASCII.GetString(data, 0, 64);

@@ -440,7 +440,7 @@ namespace mTimeSync_SP
         try
         {
           NetworkStream NTPStream = tcpTime.GetStream();
-          NTPStream.Read(inBuffer, 0, Convert.ToInt16(64));
+          NTPStream.Read(inBuffer, 0, 64);
 
           stReturnString = System.Text.Encoding.ASCII.GetString(inBuffer, 0, 64);
 
