@@ -1479,15 +1479,15 @@ namespace mTimeSync
 					
 						if(boTimeRead) {
 							try {
-								string NTPString = "";
+								string stFormatChar = "";
 								string digits = "";
 								string stFormat = "";
 
 								// Skip the characters marked with '.' in the format string and pad blanks with zeros
 								for (int inLength = stTimeString.Length, i2 = 0; i2 != inLength; i2++) {
-									NTPString = stTimeString.Substring(i2, 1);
-									if (NTPString != ".") {
-										if ((stString.Substring(i2, 1) == " ") && (NTPString != " ")) {
+									stFormatChar = stTimeString.Substring(i2, 1);
+									if (stFormatChar != ".") {
+										if ((stString.Substring(i2, 1) == " ") && (stFormatChar != " ")) {
 											digits = digits + "0";
 										} else {
 											digits = digits + stString.Substring(i2, 1);
@@ -1861,7 +1861,7 @@ namespace mTimeSync
 			Byte[] readbuff = new Byte[64];
 			bool boConnected = false;
 			string stString = "";
-			string NTPString;
+			string stChar;
 
 			try {
 				tcpCli.Connect(stServer, inPort);
@@ -1880,10 +1880,10 @@ namespace mTimeSync
 					tcpCli.Close();
 
 					// Remove unprintable characters
-					NTPString = "";
+					stChar = "";
 					for(int i = stString.Length, i2 = 0; i2 != i; i2++) {
-						NTPString = stString.Substring(i2, 1);
-						if(string.CompareOrdinal(NTPString, "!") < 0 || string.CompareOrdinal(NTPString, "z") > 0) {
+						stChar = stString.Substring(i2, 1);
+						if(string.CompareOrdinal(stChar, "!") < 0 || string.CompareOrdinal(stChar, "z") > 0) {
 							stString = stString.Replace(stString.Substring(i2,1), " ");
 						}
 					}

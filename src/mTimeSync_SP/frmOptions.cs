@@ -467,8 +467,8 @@ namespace mTimeSync_SP
 		{
 			try
 			{
-				string sTmp ="\\Storage\\Windows\\StartUp\\mTimeSync.lnk";    			
-				StreamReader srTmp = new StreamReader(sTmp);
+				string sLinkPath ="\\Storage\\Windows\\StartUp\\mTimeSync.lnk";    			
+				StreamReader srTmp = new StreamReader(sLinkPath);
 				string myData = srTmp.ReadLine();
 				srTmp.Close();
 				if (!myData.EndsWith("m"))
@@ -478,8 +478,8 @@ namespace mTimeSync_SP
 					// 20-character remainder gets "19".
 					string sLink = myData.Substring(2) + " m";
 					sLink =Convert.ToString(sLink.Length-1)+sLink;
-					File.Delete(sTmp);
-					StreamWriter swTmp = new StreamWriter(sTmp,false);
+					File.Delete(sLinkPath);
+					StreamWriter swTmp = new StreamWriter(sLinkPath,false);
 					swTmp.Write(sLink);
 					swTmp.Close();
 				}
@@ -495,8 +495,8 @@ namespace mTimeSync_SP
 		{
 			try
 			{
-				string sTmp ="\\Storage\\Windows\\StartUp\\mTimeSync.lnk";    			
-				StreamReader srTmp = new StreamReader(sTmp);
+				string sLinkPath ="\\Storage\\Windows\\StartUp\\mTimeSync.lnk";    			
+				StreamReader srTmp = new StreamReader(sLinkPath);
 				string myData = srTmp.ReadLine();
 				srTmp.Close();
 				// A line ending in "m" carries the minimize argument. Only then is the file
@@ -505,8 +505,8 @@ namespace mTimeSync_SP
 				{
 					string sLink = myData.Substring(2, myData.Length - 4);
 					sLink =Convert.ToString(sLink.Length-1)+sLink;
-					File.Delete(sTmp);
-					StreamWriter swTmp = new StreamWriter(sTmp,false);
+					File.Delete(sLinkPath);
+					StreamWriter swTmp = new StreamWriter(sLinkPath,false);
 					swTmp.Write(sLink);
 					swTmp.Close();
 				}
