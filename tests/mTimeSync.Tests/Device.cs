@@ -161,6 +161,8 @@ namespace mTimeSync.Tests
     {
         public readonly Form Form;
         readonly Thread thread;
+        // A window of the program's thread that outlives its forms, for a quit message to its loop
+        readonly IntPtr loop;
 
         public App(Type program, params string[] args)
         {
@@ -170,6 +172,7 @@ namespace mTimeSync.Tests
             thread.Start();
             Form = Open(program);
             Device.WaitFor(() => Do(() => Form.ActiveForm != null));
+            loop = Do(() => new Control().Handle);
         }
 
         public static Form Open(Type type)
@@ -262,13 +265,26 @@ namespace mTimeSync.Tests
             get { return thread.IsAlive; }
         }
 
+        // Posts the quit message (WM_QUIT) that ends a message loop, as Mono posts it
+        static void Quit(IntPtr window)
+        {
+            MethodInfo post = typeof(Application).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
+            post.Invoke(null, new object[] { window, Enum.ToObject(post.GetParameters()[1].ParameterType, 0x12), IntPtr.Zero, IntPtr.Zero });
+        }
+
+        // Ends the program before the next test starts one
         public void Dispose()
         {
             if (thread.IsAlive)
             {
                 try { Form.BeginInvoke(new Action(Application.ExitThread)); } catch (InvalidOperationException) { }
-                thread.Join(10000);
             }
+            // The program's timer pumps messages (DoEvents) and can take the quit message that ExitThread posts;
+            // then the forms are gone, and another goes to a window that is still there
+            for (int i = 0; !thread.Join(2000) && i < 5; i++)
+                Quit(loop);
+            if (thread.IsAlive)
+                throw new TimeoutException("the program did not end");
         }
     }
 }
