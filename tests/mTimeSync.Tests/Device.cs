@@ -243,6 +243,15 @@ namespace mTimeSync.Tests
             });
         }
 
+        // Follows whether a form, active now, is active: when it reads true again, the form's own Activated handler
+        // (a screen's reload) has run
+        public Func<bool> Active(Form form)
+        {
+            bool active = true;
+            Do(() => { form.Activated += (s, e) => active = true; form.Deactivate += (s, e) => active = false; });
+            return () => Do(() => active);
+        }
+
         public void WaitIdle()
         {
             Device.WaitFor(() => !Get<bool>("boThreadRunning"), 30);

@@ -210,8 +210,11 @@ namespace mTimeSync.Tests
             {
                 Tab(app, 1);
                 ListBox list = app.Get<ListBox>("myListBox");
+                // Each time the main form is active again, it reloads the list with no entry selected
+                Func<bool> active = app.Active(app.Form);
                 app.Click("btnAdd");
                 Form form = App.Open(typeof(mTimeSync.frmServer));
+                Device.WaitFor(() => !active());
                 app.Do(() =>
                 {
                     App.Get<TextBox>(form, "txtServer").Text = "localhost";
@@ -223,7 +226,7 @@ namespace mTimeSync.Tests
                 Assert.Equal(2, device.Number("TimeServers"));
                 Assert.Equal(1313, device.Number("TimeServerPort2"));
                 app.Do(() => app.Form.Activate());
-                Device.WaitFor(() => app.Do(() => list.Items.Count) == 2);
+                Device.WaitFor(() => active() && app.Do(() => list.Items.Count) == 2);
 
                 app.Do(() => list.SelectedIndex = 1);
                 app.Click("btnUp");
@@ -240,11 +243,12 @@ namespace mTimeSync.Tests
                 app.Do(() => list.SelectedIndex = 0);
                 app.Click("btnEdit");
                 form = App.Open(typeof(mTimeSync.frmServer));
+                Device.WaitFor(() => !active());
                 Assert.Equal(good.Port.ToString(), app.Do(() => App.Get<TextBox>(form, "txtServerPort").Text));
                 app.Do(() => App.Get<Button>(form, "btnOK").PerformClick());
                 Assert.True(form.IsDisposed);
                 app.Do(() => app.Form.Activate());
-                Device.WaitFor(() => !app.Do(() => app.Get<Button>("btnDelete").Enabled));
+                Device.WaitFor(() => active() && !app.Do(() => app.Get<Button>("btnDelete").Enabled));
                 Assert.Equal(-1, app.Do(() => list.SelectedIndex));
 
                 app.Do(() => list.SelectedIndex = 1);

@@ -131,9 +131,12 @@ namespace mTimeSync.Tests
                 Form servers = App.Open(typeof(mTimeSync_SP.frmServers));
                 ListView list = app.Do(() => App.Get<ListView>(servers, "myListView"));
                 Device.WaitFor(() => app.Do(() => list.Items.Count) == 1);
+                // Each time the screen is active again, it reloads the list and focuses the first entry
+                Func<bool> active = app.Active(servers);
 
                 app.Click("btnAdd", servers);
                 Form form = App.Open(typeof(mTimeSync_SP.frmServer));
+                Device.WaitFor(() => !active());
                 app.Do(() =>
                 {
                     App.Get<TextBox>(form, "txtServer").Text = "localhost";
@@ -143,7 +146,7 @@ namespace mTimeSync.Tests
                 });
                 Assert.Equal(2, device.Number("TimeServers"));
                 app.Do(() => servers.Activate());
-                Device.WaitFor(() => app.Do(() => list.Items.Count) == 2);
+                Device.WaitFor(() => active() && app.Do(() => list.Items.Count) == 2);
 
                 app.Do(() => list.Items[1].Focused = true);
                 app.Click("btnUp", servers);
@@ -159,13 +162,18 @@ namespace mTimeSync.Tests
                 app.Do(() => list.Items[1].Focused = true);
                 app.Click("btnEdit", servers);
                 form = App.Open(typeof(mTimeSync_SP.frmServer));
+                Device.WaitFor(() => !active());
                 Assert.Equal("1313", Text(app, "txtServerPort", form));
                 app.Do(() => App.Get<MenuItem>(form, "btnCancel").PerformClick());
+                Device.WaitFor(active);
 
+                app.Do(() => list.Items[1].Focused = true);
                 app.Post(() => App.Handler(servers, "myListView_ItemActivate")(list, EventArgs.Empty));
                 form = App.Open(typeof(mTimeSync_SP.frmServer));
+                Device.WaitFor(() => !active());
                 Assert.Equal("localhost", Text(app, "txtServer", form));
                 app.Do(() => App.Get<MenuItem>(form, "btnCancel").PerformClick());
+                Device.WaitFor(active);
 
                 app.Do(() => list.Items[1].Focused = true);
                 app.Click("btnDelete", servers);
